@@ -1,0 +1,9 @@
+namespace TELTATRO.Data.Core
+{
+    public sealed class StoredProcedureOutputParameter : StoredProcedureParameter
+    {
+        public StoredProcedureOutputParameter(string name) : base(name, true)
+        {
+        }
+    }
+}
