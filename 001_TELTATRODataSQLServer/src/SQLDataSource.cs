@@ -12,7 +12,7 @@ namespace TELTATRO.Data.SQLServer
     /// Implements IDataSource and IStoredProcedureStreamSource against SQL Server. Every call opens
     /// and disposes its own connection built from the stored connection string.
     /// </summary>
-    public class SQLDataSource : IDataSource, IStoredProcedureStreamSource
+    public partial class SQLDataSource : IDataSource, IStoredProcedureStreamSource
     {
 
         private readonly string _databaseConnectionString;

@@ -115,7 +115,7 @@ public class SQLGenerator
     private string ToString(IEnumerable<OrderByClauseColumn> orderBy)
     {
         return string.Join(",", orderBy.Select(q =>
-                q.Direction == OrderByDirection.Ascending ? q.ColumnName : q.ColumnName + " desc")
+                q.Direction == OrderByDirection.Asc ? q.ColumnName : q.ColumnName + " desc")
         );
     }
 

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using TELTATRO.Data.Core.DataSource;
-using TELTATRO.Data.Core.DTOs;
 using System.Threading;
 using System.Threading.Tasks;
 

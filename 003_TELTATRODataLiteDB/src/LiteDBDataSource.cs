@@ -60,11 +60,11 @@ namespace TELTATRO.Data.LiteDB
 
                     columns.Add(new ColumnInformation(
                         name: key,
-                        data_type: dataType,
-                        is_nullable: true,
-                        character_maximum_length: null,
-                        numeric_precision: null,
-                        numeric_scale: null,
+                        dataType: dataType,
+                        isNullable: true,
+                        charMaxLength: null,
+                        numericPrecision: null,
+                        numericScale: null,
                         dotNetType: dotNetType
                     ));
                 }
@@ -74,6 +74,11 @@ namespace TELTATRO.Data.LiteDB
         }
 
         public Task<IEnumerable<ColumnInformation>> GetStoredProcedureColumnDefinitions(string storedProcedureName, CancellationToken cancellationToken = default)
+        {
+            throw new NotSupportedException("LiteDB does not support stored procedures");
+        }
+
+        public Task<IEnumerable<ColumnInformation>> GetStoredProcedureColumnDefinitionsWithParameterDefaults(string storedProcedureName, IDictionary<string, object> parameterDefaults, CancellationToken cancellationToken = default)
         {
             throw new NotSupportedException("LiteDB does not support stored procedures");
         }
@@ -451,13 +456,13 @@ namespace TELTATRO.Data.LiteDB
                 {
                     // Keys are compared as objects with the default comparer. A column holding
                     // mixed value types across rows can make the sort throw.
-                    ordered = column.Direction == OrderByDirection.ASC
+                    ordered = column.Direction == OrderByDirection.Asc
                         ? data.OrderBy(row => row.ContainsKey(column.ColumnName) ? row[column.ColumnName] : null)
                         : data.OrderByDescending(row => row.ContainsKey(column.ColumnName) ? row[column.ColumnName] : null);
                 }
                 else
                 {
-                    ordered = column.Direction == OrderByDirection.ASC
+                    ordered = column.Direction == OrderByDirection.Asc
                         ? ordered.ThenBy(row => row.ContainsKey(column.ColumnName) ? row[column.ColumnName] : null)
                         : ordered.ThenByDescending(row => row.ContainsKey(column.ColumnName) ? row[column.ColumnName] : null);
                 }

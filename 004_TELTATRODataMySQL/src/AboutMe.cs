@@ -1,4 +1,3 @@
-using TELTATRO.Data.Core.SQL;
 using Humanizer;
 using MySqlConnector;
 using Newtonsoft.Json;

@@ -5,7 +5,6 @@ using NodaTime;
 using TELTATRO.Common;
 using TELTATRO.Data.Core;
 using TELTATRO.Data.Core.DataSource;
-using TELTATRO.Data.Core.Extensions;
 using System.Data;
 using System.Data.Common;
 using System;
@@ -96,13 +95,13 @@ public class MySQLDataSource : IDataSource, IAsyncDisposable
             Type columnType = GetColumnType(dbColumnType, dbIsNullable);
 
             columns.Add(new ColumnInformation(
-                columnName: dbColumnName,
-                columnType: dbColumnType,
+                name: dbColumnName,
+                dataType: dbColumnType,
                 isNullable: dbIsNullable,
-                characterMaxLength: dbCharMaxLength,
+                charMaxLength: dbCharMaxLength,
                 numericPrecision: dbNumericPrecision,
                 numericScale: dbNumericScale,
-                clrType: columnType));
+                dotNetType: columnType));
         }
 
         return columns;
@@ -228,13 +227,13 @@ public class MySQLDataSource : IDataSource, IAsyncDisposable
                     }
 
                     columns.Add(new ColumnInformation(
-                        columnName: dbColumnName,
-                        columnType: dbColumnType,
+                        name: dbColumnName,
+                        dataType: dbColumnType,
                         isNullable: dbIsNullable,
-                        characterMaxLength: dbCharMaxLength,
+                        charMaxLength: dbCharMaxLength,
                         numericPrecision: dbNumericPrecision,
                         numericScale: dbNumericScale,
-                        clrType: columnType));
+                        dotNetType: columnType));
                 }
             }
         }

@@ -95,7 +95,7 @@ namespace TELTATRO.Data.MySQL
         private string ToString(OrderByClauseColumn[] orderBy)
         {
             return orderBy
-                .Select(q => q.Direction == OrderByDirection.Ascending ? EscapeColumnOrTableName(q.ColumnName) : $"{EscapeColumnOrTableName(q.ColumnName)} desc")
+                .Select(q => q.Direction == OrderByDirection.Asc ? EscapeColumnOrTableName(q.ColumnName) : $"{EscapeColumnOrTableName(q.ColumnName)} desc")
                 .ToCsv();
         }
 

@@ -1,4 +1,3 @@
-using TELTATRO.Data.Core.DTOs;
 
 using System.Collections.Generic;
 using System.Threading;

@@ -4,7 +4,6 @@ using TELTATRO.Data.Core;
 using Dapper;
 using Newtonsoft.Json;
 
-using SqlDbType = TELTATRO.Data.Core.SqlDbType;
 
 namespace TELTATRO.Data.Core.DataSource
 {

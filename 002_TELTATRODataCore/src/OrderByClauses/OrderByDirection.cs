@@ -1,4 +1,3 @@
-using TELTATRO.Data.Core.Restrictions;
 
 namespace TELTATRO.Data.Core.OrderByClauses
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using TELTATRO.Data.Core.OrderByClauses;
-using TELTATRO.Data.Core.Restrictions;
 
 namespace TELTATRO.Data.Core.Repositories
 {

@@ -1,4 +1,3 @@
-using TELTATRO.Data.Core.Exceptions;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 

@@ -1,5 +1,4 @@
 using TELTATRO.Data.Core.OrderByClauses;
-using TELTATRO.Data.Core.Restrictions;
 
 using System.Collections.Generic;
 using System.Threading.Tasks;

@@ -48,7 +48,7 @@ namespace TELTATRO.Data.LiteDB.Repositories
         /// <summary>
         /// Gets a repository instance for the specified tenant
         /// </summary>
-        public IEntityRepository<TEntity, TEntityIdentifier> GetRepositoryForTenant(string tenantCode, string tag = null)
+        public Task<IEntityRepository<TEntity, TEntityIdentifier>> GetRepositoryForTenant(string tenantCode, string tag = null)
         {
             // An empty or null tag gives the bare tenant code, so "acme" and "acme" with an empty
             // tag share one file.
@@ -59,7 +59,7 @@ namespace TELTATRO.Data.LiteDB.Repositories
             {
                 // The check and the read are two separate steps, so two threads can both miss and
                 // each build a repository for the same file.
-                return _entityRepositories[mergedTenantCode];
+                return Task.FromResult(_entityRepositories[mergedTenantCode]);
             }
 
             // Create a database file path for this tenant
@@ -98,10 +98,10 @@ namespace TELTATRO.Data.LiteDB.Repositories
 
             // Returning a new instance costs little, since it opens the database file only inside
             // each operation.
-            return newRepository;
+            return Task.FromResult<IEntityRepository<TEntity, TEntityIdentifier>>(newRepository);
         }
 
-        public IDictionary<string, object> GetDataStoreConfigurationAsDictionary(string tenantCode, string tag = null)
+        public Task<IDictionary<string, object>> GetDataStoreConfigurationAsDictionary(string tenantCode, string tag = null)
         {
             // This must build the same key and path as GetRepositoryForTenant so the reported path
             // matches the file the repository uses.
@@ -118,7 +118,7 @@ namespace TELTATRO.Data.LiteDB.Repositories
                 { "DatabaseExists", File.Exists(databaseFilePath) }
             };
 
-            return result;
+            return Task.FromResult<IDictionary<string, object>>(result);
         }
     }
 }

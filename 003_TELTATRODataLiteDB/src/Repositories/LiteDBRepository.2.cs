@@ -1,5 +1,6 @@
 using TELTATRO.Data.Core.Repositories;
 using TELTATRO.Data.Core;
+using TELTATRO.Data.Core.Dictionaries;
 using LiteDB;
 using System;
 using System.Collections;
@@ -99,6 +100,8 @@ namespace TELTATRO.Data.LiteDB.Repositories
                 }
             });
         }
+
+        public Task Save(TEntity entity, bool isDebugMode = false) => Upsert(entity, isDebugMode);
 
         /// <summary>
         /// Inserts or updates an entity in the database
@@ -463,6 +466,24 @@ namespace TELTATRO.Data.LiteDB.Repositories
             // Returns null when nothing matches; if several documents share the FriendlyID, the
             // first one found is returned.
             return results.FirstOrDefault();
+        }
+
+        public async Task<IEnumerable<IDictionary<string, object>>> GetAllAsDictionary()
+        {
+            var results = await GetAll();
+            return results.Select(e => e.ToDictionary()).ToList();
+        }
+
+        public async Task<IEnumerable<IDictionary<string, object>>> GetByAsDictionary(string fieldName, object fieldValue, bool shouldTrimBeforeComparing = false)
+        {
+            var results = await GetBy(fieldName, fieldValue, shouldTrimBeforeComparing);
+            return results.Select(e => e.ToDictionary()).ToList();
+        }
+
+        public async Task<Dictionary<string, object>> GetByFriendlyIDAsDictionary(string friendlyID, bool shouldTrimBeforeComparing = true)
+        {
+            var results = await GetByAsDictionary("FriendlyID", friendlyID, shouldTrimBeforeComparing);
+            return results.FirstOrDefault() as Dictionary<string, object>;
         }
     }
 }

@@ -1,6 +1,7 @@
 #region File Metadata
 
 using TELTATRO.Data.Core;
+using TELTATRO.Data.Core.Dictionaries;
 using TELTATRO.Data.Core.Repositories;
 using LiteDB;
 using System;
@@ -340,6 +341,26 @@ namespace TELTATRO.Data.LiteDB.Repositories
 			// match is returned when FriendlyIDs repeat.
 			var results = GetBy("FriendlyID", friendlyID, shouldTrimBeforeComparing);
 			return Task.FromResult(results.Result.FirstOrDefault());
+		}
+
+
+
+		public async Task<IEnumerable<IDictionary<string, object>>> GetAllAsDictionary()
+		{
+			var results = await GetAll();
+			return results.Select(e => e.ToDictionary()).ToList();
+		}
+
+		public async Task<IEnumerable<IDictionary<string, object>>> GetByAsDictionary(string fieldName, object fieldValue, bool shouldTrimBeforeComparing = false)
+		{
+			var results = await GetBy(fieldName, fieldValue, shouldTrimBeforeComparing);
+			return results.Select(e => e.ToDictionary()).ToList();
+		}
+
+		public async Task<Dictionary<string, object>> GetByFriendlyIDAsDictionary(string friendlyID, bool shouldTrimBeforeComparing = true)
+		{
+			var results = await GetByAsDictionary("FriendlyID", friendlyID, shouldTrimBeforeComparing);
+			return results.FirstOrDefault() as Dictionary<string, object>;
 		}
 
 

@@ -20,11 +20,16 @@ namespace TELTATRO.Data.Core.Repositories.TestSupport
             };
         }
 
-        public IEntityRepository<TEntity, TEntityIdentifier> GetRepositoryForTenant(string tenantCode, string tag = null)
+        public Task<IEntityRepository<TEntity, TEntityIdentifier>> GetRepositoryForTenant(string tenantCode, string tag = null)
         {
             // Any tenant code other than the one given at construction throws
             // KeyNotFoundException; the tag is ignored, so every tag returns the same repository.
-            return _entityRepositories[tenantCode];
+            return Task.FromResult(_entityRepositories[tenantCode]);
+        }
+
+        public Task<IDictionary<string, object>> GetDataStoreConfigurationAsDictionary(string tenantCode, string tag = null)
+        {
+            throw new System.NotSupportedException();
         }
     }
 }

@@ -197,6 +197,23 @@ public class InMemoryEntityRepository<TEntity> : IEntityRepository<TEntity, Guid
         );
     }
 
+    public Task<IEnumerable<IDictionary<string, object>>> GetAllAsDictionary()
+    {
+        return Task.FromResult<IEnumerable<IDictionary<string, object>>>(_records.Values.Select(x => x.ToDictionary()).ToList());
+    }
+
+    public async Task<IEnumerable<IDictionary<string, object>>> GetByAsDictionary(string fieldName, object fieldValue, bool shouldTrimBeforeComparing = false)
+    {
+        var results = await GetBy(fieldName, fieldValue, shouldTrimBeforeComparing);
+        return results.Select(x => x.ToDictionary()).ToList();
+    }
+
+    public async Task<Dictionary<string, object>> GetByFriendlyIDAsDictionary(string friendlyID, bool shouldTrimBeforeComparing = true)
+    {
+        var results = await GetByAsDictionary("FriendlyID", friendlyID, shouldTrimBeforeComparing);
+        return results.FirstOrDefault() as Dictionary<string, object>;
+    }
+
     public Task HardDelete(Guid id)
     {
         return Delete(id);
