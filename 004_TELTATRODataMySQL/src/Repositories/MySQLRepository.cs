@@ -204,10 +204,10 @@ namespace TELTATRO.Data.MySQL.Repositories
                     // `_id`. Both leave existingId empty, so the method goes on to insert.
                     if (scalar != null && scalar != DBNull.Value)
                     {
-                        // The cast assumes the reader hands back a Guid for `_id`. With OldGuids
-                        // set in GetMySqlConnection, MySqlConnector returns BINARY(16) columns as
-                        // Guid, so the column type and that setting must stay in step.
-                        existingId = (Guid)scalar;
+                        // DapperGuidTypeHandler writes `_id` as 36-character text, and with
+                        // OldGuids set in GetMySqlConnection MySqlConnector hands CHAR(36) back as
+                        // a string, so text is parsed; a BINARY(16) column still comes back as Guid.
+                        existingId = scalar is Guid guid ? guid : Guid.Parse(Convert.ToString(scalar));
                     }
                 }
 
