@@ -330,8 +330,8 @@ namespace TELTATRO.Data.LiteDB
             {
                 // Complex pattern - convert SQL LIKE pattern to regex
                 var regexPattern = "^" + System.Text.RegularExpressions.Regex.Escape(pattern)
-                    .Replace("\\%", ".*")
-                    .Replace("\\_", ".") + "$";
+                    .Replace("%", ".*")
+                    .Replace("_", ".") + "$";
                 
                 var regex = new System.Text.RegularExpressions.Regex(regexPattern, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                 

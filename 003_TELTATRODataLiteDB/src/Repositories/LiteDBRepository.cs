@@ -44,6 +44,10 @@ namespace TELTATRO.Data.LiteDB.Repositories
 
 			// Determine the full database file path
 			string dataDirectory = DefaultConfiguration.GetDefaultDatabasePath();
+			if (!Directory.Exists(dataDirectory))
+			{
+				Directory.CreateDirectory(dataDirectory);
+			}
 			// Every entity type without an explicit databaseName lands in the same default file,
 			// each in its own collection.
 			_databaseFilePath = Path.Combine(dataDirectory, databaseName ?? "b3_offline.db");
