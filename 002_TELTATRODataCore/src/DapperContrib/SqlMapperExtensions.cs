@@ -102,6 +102,18 @@ namespace TELTATRO.Data.Core.DapperContrib
             return await connection.ExecuteAsync(sql.ToString(), entityToDelete, transaction, commandTimeout) > 0;
         }
 
+        /// <summary>
+        /// Writes a generated id back to the entity's [Key] property; tables without one report 0.
+        /// </summary>
+        internal static int SetGeneratedKey(IEnumerable<PropertyInfo> keyProperties, object entity, long id)
+        {
+            var key = keyProperties.FirstOrDefault();
+            if (key == null || id == 0) return (int)id;
+
+            key.SetValue(entity, Convert.ChangeType(id, Nullable.GetUnderlyingType(key.PropertyType) ?? key.PropertyType));
+            return (int)id;
+        }
+
         private static ISqlAdapter GetAdapter(IDbConnection connection)
         {
             if (Enum.TryParse(connection.GetType().Name, out ConnectionType connectionType) && AdapterDictionary.TryGetValue(connectionType, out var adapter))
@@ -151,7 +163,7 @@ namespace TELTATRO.Data.Core.DapperContrib
         {
             var sql = $"insert into {tableName} ({columnList}) values ({parameterList}); select LAST_INSERT_ID();";
             var id = await connection.ExecuteScalarAsync<long>(sql, entityToInsert, transaction, commandTimeout);
-            return SetGeneratedKey(keyProperties, entityToInsert, id);
+            return SqlMapperExtensions.SetGeneratedKey(keyProperties, entityToInsert, id);
         }
 
         public int Insert(IDbConnection connection, IDbTransaction transaction, int? commandTimeout, string tableName, string columnList, string parameterList, IEnumerable<PropertyInfo> keyProperties, object entityToInsert) =>
@@ -160,18 +172,6 @@ namespace TELTATRO.Data.Core.DapperContrib
         public void AppendColumnName(StringBuilder sb, string columnName) => sb.Append($"`{columnName}`");
 
         public void AppendColumnNameEqualsValue(StringBuilder sb, string columnName) => sb.Append($"`{columnName}` = @{columnName}");
-
-        /// <summary>
-        /// Writes a generated id back to the entity's [Key] property; tables without one report 0.
-        /// </summary>
-        internal static int SetGeneratedKey(IEnumerable<PropertyInfo> keyProperties, object entity, long id)
-        {
-            var key = keyProperties.FirstOrDefault();
-            if (key == null || id == 0) return (int)id;
-
-            key.SetValue(entity, Convert.ChangeType(id, Nullable.GetUnderlyingType(key.PropertyType) ?? key.PropertyType));
-            return (int)id;
-        }
     }
 
     /// <summary>
@@ -183,7 +183,7 @@ namespace TELTATRO.Data.Core.DapperContrib
         {
             var sql = $"insert into {tableName} ({columnList}) values ({parameterList}); select SCOPE_IDENTITY();";
             var id = await connection.ExecuteScalarAsync<decimal?>(sql, entityToInsert, transaction, commandTimeout);
-            return MySqlAdapter.SetGeneratedKey(keyProperties, entityToInsert, (long)(id ?? 0));
+            return SqlMapperExtensions.SetGeneratedKey(keyProperties, entityToInsert, (long)(id ?? 0));
         }
 
         public int Insert(IDbConnection connection, IDbTransaction transaction, int? commandTimeout, string tableName, string columnList, string parameterList, IEnumerable<PropertyInfo> keyProperties, object entityToInsert) =>

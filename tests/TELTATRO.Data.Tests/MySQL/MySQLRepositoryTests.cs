@@ -1,3 +1,4 @@
+using MySqlConnector;
 using TELTATRO.Data.Core.DapperContrib;
 using TELTATRO.Data.MySQL.Repositories;
 using Xunit;
@@ -145,5 +146,33 @@ public class MySQLRepositoryTests
 
         Assert.Equal((id, "Ada", "ada@example.org"), (contact._id, contact.Name, contact.Email));
         Assert.Equal("Ada", Assert.Single(await repository.GetAll()).Name);
+    }
+
+    public class Counter
+    {
+        [Key]
+        public int Id { get; set; }
+        public string Name { get; set; }
+    }
+
+    [Fact]
+    public async Task SqlMapperExtensions_LetTheDatabaseGenerateAKeyProperty()
+    {
+        await MariaDb.Run("DROP TABLE IF EXISTS Counter", "CREATE TABLE Counter (Id INT AUTO_INCREMENT PRIMARY KEY, Name VARCHAR(20))");
+        await using var connection = new MySqlConnection(MariaDb.ConnectionString);
+
+        var first = new Counter { Name = "a" };
+        var second = new Counter { Name = "b" };
+        Assert.Equal(1, await connection.InsertAsync(first));
+        Assert.Equal(2, await connection.InsertAsync(second));
+        Assert.Equal(2, second.Id);
+
+        second.Name = "b2";
+        Assert.True(await connection.UpdateAsync(second));
+        Assert.Equal("b2", (await connection.GetAsync<Counter>(2)).Name);
+        Assert.False(await connection.UpdateAsync(new Counter { Id = 99, Name = "x" }));
+        Assert.True(await connection.DeleteAsync(first));
+        Assert.False(await connection.DeleteAsync(first));
+        Assert.Equal(new[] { "b2" }, (await connection.GetAllAsync<Counter>()).Select(c => c.Name));
     }
 }
