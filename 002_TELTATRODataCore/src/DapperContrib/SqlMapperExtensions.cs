@@ -54,7 +54,7 @@ namespace TELTATRO.Data.Core.DapperContrib
         public static async Task<bool> UpdateAsync<T>(this IDbConnection connection, T entityToUpdate, IDbTransaction transaction = null, int? commandTimeout = null) where T : class
         {
             var adapter = GetAdapter(connection);
-            var keys = KeyProperties(typeof(T)).Concat(ExplicitKeyProperties(typeof(T))).ToList();
+            var keys = AllKeyProperties(typeof(T));
 
             var sql = new StringBuilder($"update {GetTableName(typeof(T))} set ");
             var columns = WrittenProperties(typeof(T)).Where(property => keys.All(key => key.Name != property.Name)).ToList();
@@ -95,7 +95,7 @@ namespace TELTATRO.Data.Core.DapperContrib
         public static async Task<bool> DeleteAsync<T>(this IDbConnection connection, T entityToDelete, IDbTransaction transaction = null, int? commandTimeout = null) where T : class
         {
             var adapter = GetAdapter(connection);
-            var keys = KeyProperties(typeof(T)).Concat(ExplicitKeyProperties(typeof(T))).ToList();
+            var keys = AllKeyProperties(typeof(T));
 
             var sql = new StringBuilder($"delete from {GetTableName(typeof(T))}");
             AppendKeyCondition(adapter, sql, keys);
@@ -136,7 +136,7 @@ namespace TELTATRO.Data.Core.DapperContrib
 
         private static PropertyInfo GetSingleKey(Type type)
         {
-            var keys = KeyProperties(type).Concat(ExplicitKeyProperties(type)).ToList();
+            var keys = AllKeyProperties(type);
             if (keys.Count != 1) throw new DataException($"Get<T> only supports an entity with a single [Key] or [ExplicitKey] property; '{type.Name}' has {keys.Count}");
             return keys[0];
         }
@@ -146,6 +146,8 @@ namespace TELTATRO.Data.Core.DapperContrib
 
         private static List<PropertyInfo> ExplicitKeyProperties(Type type) =>
             type.GetProperties().Where(property => property.GetCustomAttribute<ExplicitKeyAttribute>() != null).ToList();
+
+        private static List<PropertyInfo> AllKeyProperties(Type type) => KeyProperties(type).Concat(ExplicitKeyProperties(type)).ToList();
 
         private static List<PropertyInfo> WrittenProperties(Type type) =>
             type.GetProperties()
