@@ -138,7 +138,7 @@ namespace TELTATRO.Data.SQLServer
                         // Positional reads as in the table query: they must match the order of the
                         // SELECT list of the DMV query.
                         var i = -1;
-                        var dbColumnName = reader.GetString(++i);
+                        var dbColumnName = reader.IsDBNull(++i) ? null : reader.GetString(i);
                         var columnNumber = reader.GetInt32(++i);
                         var dbColumnType = reader.GetString(++i);
                         var dbIsNullable = reader.GetBoolean(++i);
@@ -156,9 +156,10 @@ namespace TELTATRO.Data.SQLServer
                         {
                             // For strings the length comes from the type name, counted in
                             // characters. "nvarchar(50)" gives 50, where max_length would report
-                            // 100 bytes. The max_length value read above is always replaced,
-                            // either by this or by null.
-                            dbCharMaxLength = int.Parse(dbColumnType.Substring(dbColumnType.IndexOf('(') + 1).Replace(")", ""));
+                            // 100 bytes. "nvarchar(max)" gives -1, as CHARACTER_MAXIMUM_LENGTH does
+                            // on the table path. The max_length value read above is always
+                            // replaced, either by this or by null.
+                            dbCharMaxLength = int.TryParse(dbColumnType.Substring(dbColumnType.IndexOf('(') + 1).Replace(")", ""), out var length) ? length : -1;
 
                         }
                         else
@@ -544,9 +545,10 @@ namespace TELTATRO.Data.SQLServer
             catch
             {
                 // Any failure, including cancellation, rolls the transaction back before the
-                // exception is rethrown. Without a transaction, work done before the failure stays
-                // applied.
-                if (useTransaction && transaction is not null)
+                // exception is rethrown: disposing the connection already did so when the
+                // failure came from inside its scope, and then the transaction has no connection.
+                // Without a transaction, work done before the failure stays applied.
+                if (useTransaction && transaction?.Connection is not null)
                     transaction.Rollback();
                 throw;
             }
@@ -609,7 +611,8 @@ namespace TELTATRO.Data.SQLServer
             }
             catch
             {
-                if (useTransaction && transaction is not null)
+                // Disposing the connection has already rolled back a transaction it holds.
+                if (useTransaction && transaction?.Connection is not null)
                 {
                     transaction.Rollback();
                 }

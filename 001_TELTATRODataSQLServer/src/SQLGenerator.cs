@@ -88,6 +88,10 @@ public class SQLGenerator
             orderByColumns = EscapeSqlColumnNameForSorting(orderByColumns);
             sqlBuilder.Append($" order by {ToString(orderByColumns)}");
         }
+        else if (maxResultsCount != null)
+        {
+            sqlBuilder.Append(" order by (select null)");
+        }
 
         if (maxResultsCount != null)
         {
@@ -202,8 +206,9 @@ public class SQLGenerator
         var whenDividingWithZeroYieldValue = 0;
         var errorCode = 8134;
 
+        var selectColumnParts = Regex.Split(selectColumn, @"\s+as\s+", RegexOptions.IgnoreCase);
         var alternateSelectColumns =
-            "select " + string.Join(",", new[] { whenDividingWithZeroYieldValue + " as " + selectColumn.Split(new[] { " as " }, StringSplitOptions.RemoveEmptyEntries).Last() });
+            "select " + string.Join(",", new[] { whenDividingWithZeroYieldValue + (selectColumnParts.Length > 1 ? " as " + selectColumnParts.Last() : "") });
 
         var sql = $@"
 begin try
@@ -228,7 +233,7 @@ end catch".Trim();
         var allColumns = selectColumns.Select(c => new
         {
             c,
-            wrappedWithZeroHandler = Regex.Replace(c, @"((sum|avg|count)\()(.+/(.+))(\)\s+as\s+.+)",
+            wrappedWithZeroHandler = Regex.Replace(c, @"((sum|avg|count)\()([^()]+/(.+))(\)\s+as\s+.+)",
                 "$1CASE WHEN $4 != 0 THEN $3 ELSE " + strValueToUseWhenDivideByZero + " END$5")
         });
 

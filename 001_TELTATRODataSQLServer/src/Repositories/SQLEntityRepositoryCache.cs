@@ -47,6 +47,7 @@ public class SQLEntityRepositoryCache<TEntity, TEntityIdentifier>(ITenantCatalog
     public async Task<IDictionary<string, object>> GetDataStoreConfigurationAsDictionary(string tenantCode, string tag = null)
     {
         var dataStoreConfiguration = await tenantCatalog.GetDataStoreConfiguration(tenantCode, tag);
+        if (dataStoreConfiguration == null) throw new MalformedTenantConfigurationException($"Tenant '{tenantCode}' does not have a data store for tag '{tag}'");
         var result = new Dictionary<string, object>()
         {
             { "Name", dataStoreConfiguration.Name },

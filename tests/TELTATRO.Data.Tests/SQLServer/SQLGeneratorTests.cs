@@ -25,6 +25,12 @@ public class SQLGeneratorTests
         spec.WhereExpression = null;
         spec.MaxResultsCount = null;
         Assert.EndsWith("from Orders group by Name,a[b] order by [a[b]]] desc,Name", _generator.GetSQL(spec));
+
+        spec.SelectColumns = new[] { "sum(Amount)/sum(Qty) as Ratio" };
+        spec.OrderByColumns = null;
+        spec.MaxResultsCount = 5;
+        Assert.Equal("select sum(Amount)/sum(Qty) as Ratio from Orders group by Name,a[b] order by (select null) offset 10 rows fetch next 5 rows only",
+            _generator.GetSQL(spec));
     }
 
     [Fact]
@@ -58,6 +64,11 @@ public class SQLGeneratorTests
         Assert.StartsWith("begin try\n    select sum(Amount)/sum(Qty) as Ratio from Orders with (nolock) where Region = 'EU'\nend try", sql.ReplaceLineEndings("\n"));
         Assert.Contains("if ERROR_NUMBER() = 8134 select 0 as Ratio", sql);
         Assert.EndsWith("end catch", sql);
+
+        scalar.SelectColumn = "sum(Amount)/sum(Qty) AS Ratio";
+        Assert.Contains("if ERROR_NUMBER() = 8134 select 0 as Ratio", _generator.GetSQL(scalar));
+        scalar.SelectColumn = "sum(Amount)/sum(Qty)";
+        Assert.Contains("if ERROR_NUMBER() = 8134 select 0\n", _generator.GetSQL(scalar).ReplaceLineEndings("\n"));
 
         scalar.SelectColumn = "count(Id)";
         Assert.Equal("select count(Id) from Orders with (nolock) where Region = 'EU'", _generator.GetSQL(scalar));
