@@ -80,15 +80,15 @@ public class QueryRunner : IQueryRunner
 
         T convertedResult;
 
-        // IConvertible values are converted directly; any other value goes through its string
-        // form.
+        // IConvertible values are converted directly, to the underlying type when T is nullable;
+        // any other value already fits T and is cast.
         if( formattedResult is IConvertible)
         {
-            convertedResult = (T) Convert.ChangeType( formattedResult, typeof( T ) );
+            convertedResult = (T) Convert.ChangeType( formattedResult, Nullable.GetUnderlyingType( typeof( T ) ) ?? typeof( T ) );
         }
         else
         {
-            convertedResult = (T)Convert.ChangeType( Convert.ToString( formattedResult ), typeof( T ) );
+            convertedResult = (T)formattedResult;
         }
 
         return convertedResult;

@@ -53,7 +53,8 @@ namespace TELTATRO.Data.Core
 
                 query = fetchParts[0];
 
-                int.TryParse(fetchParts[1], out var offsetNumber);
+                if (!int.TryParse(fetchParts[1], out var offsetNumber))
+                    throw new Exception("Could not parse query.  Offset argument must be a number.  Query: " + query);
 
                 querySpec.OffsetRowCount = offsetNumber;
             }
@@ -159,7 +160,7 @@ namespace TELTATRO.Data.Core
                 else if (column.StartsWith("last(", StringComparison.OrdinalIgnoreCase))
                 {
                     // get the last item in a sort order
-                    var parts = column.Replace("last", "", StringComparison.OrdinalIgnoreCase)
+                    var parts = column.Substring("last".Length)
                         .Trim(new[] {'(', ')'})
                         .Split(':')
                         .Select(q => q.Trim())
@@ -379,8 +380,7 @@ namespace TELTATRO.Data.Core
 
                     var updatedInnerText = innerText;
 
-                    updatedInnerText = updatedInnerText.Replace(" and ", "༄AND༄", StringComparison.OrdinalIgnoreCase);
-                    updatedInnerText = updatedInnerText.Replace(" or ", "༄OR༄", StringComparison.OrdinalIgnoreCase);
+                    updatedInnerText = Regex.Replace(updatedInnerText, " (and|or) ", "༄$1༄", RegexOptions.IgnoreCase);
 
                     return $"'{updatedInnerText}'";
                 });
@@ -392,11 +392,7 @@ namespace TELTATRO.Data.Core
         {
             var originalQuery = processedQuery;
 
-            originalQuery = originalQuery
-                .Replace("༄AND༄", " and ");
-
-            originalQuery = originalQuery
-                .Replace("༄OR༄", " or ");
+            originalQuery = Regex.Replace(originalQuery, "༄(and|or)༄", " $1 ", RegexOptions.IgnoreCase);
 
             return originalQuery;
         }

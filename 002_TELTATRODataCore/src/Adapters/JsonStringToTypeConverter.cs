@@ -45,8 +45,8 @@ namespace TELTATRO.Data.Core.Adapters
             {
                 var jObject = JToken.Load(reader);
 
-                // Arrays with items convert directly; other tokens are read as JSON text.
-                if (jObject.HasValues)
+                // Arrays, numbers, booleans and dates convert directly; strings are read as JSON text.
+                if (jObject.Type != JTokenType.String)
                 {
                     var x = jObject.ToObject<T>();
                     return x;

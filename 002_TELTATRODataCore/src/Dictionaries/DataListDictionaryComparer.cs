@@ -18,11 +18,10 @@ public class DataListDictionaryComparer : IEqualityComparer<IDictionary<string, 
     }
 
     /// <summary>
-    /// A row that lacks the column, or holds null in it, throws here because GetHashCode is called
-    /// on null.
+    /// A row that lacks the column, or holds null in it, hashes as 0.
     /// </summary>
     public int GetHashCode(IDictionary<string, object?> obj)
     {
-        return obj.GetSafeStringValue(_columnNameToMatchOn).GetHashCode();
+        return obj.GetSafeStringValue(_columnNameToMatchOn)?.GetHashCode() ?? 0;
     }
 }

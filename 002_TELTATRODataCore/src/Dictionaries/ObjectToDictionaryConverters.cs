@@ -60,9 +60,8 @@ public static class ObjectToDictionaryConverters
             {
                 try
                 {
-                    // A null obj reaches IsBulitin here and throws, and the catch below then drops
-                    // that property.
-                    if (skipNestedChildObjects && !IsBulitin(obj!))
+                    // A null obj is converted like any other value, so its key is kept.
+                    if (skipNestedChildObjects && obj != null && !IsBulitin(obj))
                     {
                         dictionary.Add(property.Name, default);
                     }
@@ -105,7 +104,7 @@ public static class ObjectToDictionaryConverters
                 {
                     var memberName = $"{pair.Key}";
                     var memberValue = pair.Value;
-                    if (memberValue?.GetType().Namespace?.StartsWith("System") ?? false)
+                    if (memberValue == null || (memberValue.GetType().Namespace?.StartsWith("System") ?? false))
                         dictionary.Add(memberName, memberValue);
                     else
                         Flatten(dictionary, memberValue!, memberName, propertyDelimiter);
@@ -156,7 +155,7 @@ public static class ObjectToDictionaryConverters
                                 var nestedFullName = fullName + "." + kvp.Key;
                                 var nestedValue = kvp.Value;
 
-                                if (nestedValue.GetType().Namespace?.StartsWith("System") ?? false)
+                                if (nestedValue == null || (nestedValue.GetType().Namespace?.StartsWith("System") ?? false))
                                     dictionary.Add(nestedFullName, nestedValue);
                                 else
                                     Flatten(dictionary, nestedValue, nestedFullName, propertyDelimiter);

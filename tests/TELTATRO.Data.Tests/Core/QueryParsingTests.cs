@@ -66,6 +66,9 @@ public class QueryParsingTests
         Assert.Equal(1, last.MaxResultsCount);
         var order = Assert.Single(last.OrderByColumns);
         Assert.Equal(("Date", OrderByDirection.Desc), (order.ColumnName, order.Direction));
+        var lastName = _parser.Parse("-select last(LastName:LastSeen) -from T");
+        Assert.Equal(new[] { "LastName" }, lastName.SelectColumns);
+        Assert.Equal("LastSeen", Assert.Single(lastName.OrderByColumns).ColumnName);
 
         var csv = _parser.Parse("-select csv(Tag) as Tags -from T");
         Assert.Equal("string_agg(nullif(convert(nvarchar(max), Tag), ''), char(44)) as Tags", Assert.Single(csv.SelectColumns));

@@ -48,6 +48,8 @@ public class QueryRunnerTests
 
         Assert.Equal(7, await runner.GetScalar<int>("-select Qty -from Product -where Name = 'Widget'", CancellationToken.None));
         Assert.Equal(0, await runner.GetScalar<int>("-select Note -from Product -where Name = 'Widget'", CancellationToken.None));
+        Assert.Equal(7, await runner.GetScalar<int?>("-select Qty -from Product -where Name = 'Widget'", CancellationToken.None));
+        Assert.NotEqual(Guid.Empty, await runner.GetScalar<Guid>("-select _id -from Product -where Name = 'Widget'", CancellationToken.None));
 
         var formatted = new ScalarQuerySpecificationParser().Parse("-select Price -from Product -where Name = 'Widget'");
         formatted.ValueFormat = "N2";

@@ -87,6 +87,10 @@ public class RowHelperTests
         Assert.Equal("x", flat["Lines[0].Sku"]);
         Assert.Equal("t2", flat["Tags[1]"]);
         Assert.Equal("m", order.ToFlattenedDictionary("Order", "/")["Order/Main/Sku"]);
+
+        var withNulls = new Dictionary<string, object> { { "Gone", null }, { "Nested", new Dictionary<string, object> { { "Empty", null } } } };
+        Assert.Null(withNulls.ToFlattenedDictionary()["Gone"]);
+        Assert.Null(new { Extra = withNulls["Nested"] }.ToFlattenedDictionary()["Extra.Empty"]);
     }
 
     [Fact]
@@ -106,11 +110,12 @@ public class RowHelperTests
         {
             new Dictionary<string, object> { { "Code", "A" }, { "Qty", 1 } },
             new Dictionary<string, object> { { "Code", "A" }, { "Qty", 2 } },
-            new Dictionary<string, object> { { "Code", "B" }, { "Qty", 3 } }
+            new Dictionary<string, object> { { "Code", "B" }, { "Qty", 3 } },
+            new Dictionary<string, object> { { "Code", null }, { "Qty", 4 } }
         };
 
         var distinct = rows.Distinct(new DataListDictionaryComparer("Code")).ToList();
 
-        Assert.Equal(new object[] { 1, 3 }, distinct.Select(r => r["Qty"]));
+        Assert.Equal(new object[] { 1, 3, 4 }, distinct.Select(r => r["Qty"]));
     }
 }

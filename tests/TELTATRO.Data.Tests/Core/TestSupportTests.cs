@@ -31,6 +31,11 @@ public class TestSupportTests
 
         await repository.Delete(first._id);
         Assert.Null(await repository.GetByID(first._id));
+        await repository.Create(new Note { _id = Guid.NewGuid(), FriendlyID = "n-3", Category = "home", Priority = 2 });
+        await repository.DeleteBy("Category", "home", "Priority", 2);
+        Assert.Equal("n-2", Assert.Single(await repository.GetAll()).FriendlyID);
+        await repository.DeleteBy("Category", "work");
+        Assert.Equal("n-2", Assert.Single(await repository.GetAll()).FriendlyID);
     }
 
     [Fact]

@@ -84,6 +84,7 @@ public class TypeHandlerAndConverterTests
         var fromJson = JsonConvert.DeserializeObject<Holder>("{\"Numbers\":[3],\"Settings\":{\"Size\":6}}");
         Assert.Equal(new List<int> { 3 }, fromJson.Numbers);
         Assert.Equal(6, fromJson.Settings.Size);
+        Assert.Empty(JsonConvert.DeserializeObject<Holder>("{\"Numbers\":[]}").Numbers);
 
         Assert.Null(JsonConvert.DeserializeObject<Holder>("{\"Settings\":\"\"}").Settings);
         Assert.Throws<Exception>(() => JsonConvert.DeserializeObject<Holder>("{\"Numbers\":\"\"}"));

@@ -70,10 +70,10 @@ public class InMemoryEntityRepository<TEntity> : IEntityRepository<TEntity, Guid
         return Task.FromResult(_records.Select(x => x.Value));
     }
 
-    public Task DeleteBy(string fieldName1, object fieldValue1, string fieldName2, object fieldValue2)
+    public async Task DeleteBy(string fieldName1, object fieldValue1, string fieldName2, object fieldValue2)
     {
-        _records.Clear();
-        return Task.CompletedTask;
+        foreach (var record in await GetBy(new[] { Tuple.Create(fieldName1, fieldValue1), Tuple.Create(fieldName2, fieldValue2) }))
+            _records.Remove(record._id);
     }
 
     /// <summary>
@@ -171,8 +171,8 @@ public class InMemoryEntityRepository<TEntity> : IEntityRepository<TEntity, Guid
     public async Task<TEntity> GetByFriendlyID(string friendlyID, bool shouldTrimBeforeComparing = true)
     {
         // The name match uses Equals, so a non-string FriendlyID never equals the string argument;
-        // no trimming is applied.
-        var results = await GetBy("FriendlyID", friendlyID, false);
+        // the argument is trimmed when asked.
+        var results = await GetBy("FriendlyID", shouldTrimBeforeComparing ? friendlyID?.Trim() : friendlyID, false);
         return results.FirstOrDefault()!;
     }
 
@@ -252,10 +252,10 @@ public class InMemoryEntityRepository<TEntity> : IEntityRepository<TEntity, Guid
         return Task.CompletedTask;
     }
 
-    public Task DeleteBy(string fieldName, object fieldValue)
+    public async Task DeleteBy(string fieldName, object fieldValue)
     {
-        _records.Clear();
-        return Task.CompletedTask;
+        foreach (var record in (await GetBy(fieldName, fieldValue)).ToList())
+            _records.Remove(record._id);
     }
 
     public Task Upsert(TEntity entity)
