@@ -14,9 +14,8 @@ namespace TELTATRO.Data.LiteDB
     {
         private readonly string _databasePath;
         /// <summary>
-        /// LIKE patterns the LiteDB query API cannot express are recorded here while the query is
-        /// built and applied after load. The list is shared instance state, so two concurrent
-        /// GetData calls on one instance can interleave their filters.
+        /// LIKE patterns to apply after load. The query builder now hands every pattern to LiteDB
+        /// as a LIKE expression, so nothing is recorded here.
         /// </summary>
         private readonly List<(string ColumnName, string Pattern)> _pendingLikeFilters = new();
 
@@ -114,8 +113,8 @@ namespace TELTATRO.Data.LiteDB
                 if (querySpecification.WhereExpression != null)
                 {
                     // A null result means no part of the filter translated, and the query falls
-                    // back to every document. Comparisons with unknown operators and unknown
-                    // expression types are dropped this way, not rejected.
+                    // back to every document. Unknown expression types are dropped this way, not
+                    // rejected; comparisons with unknown operators are rejected.
                     var liteDbQuery = BuildLiteDBQuery(querySpecification.WhereExpression);
                     if (liteDbQuery != null)
                     {
@@ -235,13 +234,14 @@ namespace TELTATRO.Data.LiteDB
                     ">=" => Query.GTE(compExpression.LeftHandClause, value),
                     "<" => Query.LT(compExpression.LeftHandClause, value),
                     "<=" => Query.LTE(compExpression.LeftHandClause, value),
-                    _ => null
+                    _ => throw new ArgumentException($"Operator '{compExpression.Operator}' is not supported")
                 };
             }
             else if (whereExpression is WhereExpressionGroup groupExpression)
             {
                 // Parts that fail to translate are dropped from the group. In an AND group that
-                // widens the match; in an OR group it narrows it.
+                // widens the match; in an OR group it narrows it. A single part left stands alone,
+                // since And and Or need at least two.
                 var expressions = groupExpression.Expressions
                     .Select(BuildLiteDBQuery)
                     .Where(q => q != null)
@@ -249,6 +249,8 @@ namespace TELTATRO.Data.LiteDB
 
                 if (expressions.Length == 0)
                     return null;
+                if (expressions.Length == 1)
+                    return expressions[0];
 
                 // Any operator other than AND, including null, is treated as OR.
                 return groupExpression.Operator?.ToUpper() == "AND"
@@ -260,6 +262,14 @@ namespace TELTATRO.Data.LiteDB
                 var values = inExpression.Choices.Select(ParseValue);
                 return Query.In(inExpression.ColumnName, values);
             }
+            else if (whereExpression is IsNullExpression isNullExpression)
+            {
+                return Query.EQ(isNullExpression.ColumnName, BsonValue.Null);
+            }
+            else if (whereExpression is IsNotNullExpression isNotNullExpression)
+            {
+                return Query.Not(isNotNullExpression.ColumnName, BsonValue.Null);
+            }
             else if (whereExpression is LikeExpression likeExpression)
             {
                 // LiteDB doesn't have direct LIKE support in fluent API
@@ -267,8 +277,8 @@ namespace TELTATRO.Data.LiteDB
                 var pattern = likeExpression.Pattern;
                 
                 // A pattern of only percent signs matches every document. A pattern with percent
-                // signs at both ends is sent to Contains with the inner text as typed, so an
-                // underscore or percent sign inside it is treated as literal text.
+                // signs at both ends is sent to Contains, which builds a LiteDB LIKE around the
+                // inner text as typed, so an underscore or percent sign inside it is a wildcard.
                 if (pattern.StartsWith("%") && pattern.EndsWith("%"))
                 {
                     // Contains
@@ -287,19 +297,14 @@ namespace TELTATRO.Data.LiteDB
                 }
                 else if (pattern.StartsWith("%") && !pattern.EndsWith("%"))
                 {
-                    // Ends with - LiteDB doesn't have EndsWith in Query API
-                    // Store pattern for post-filtering
-                    _pendingLikeFilters.Add((likeExpression.ColumnName, pattern));
-                    // Returns match-all so LiteDB loads every document; the suffix check is
-                    // applied later by ApplyLikeFilter.
-                    return Query.GTE("_id", BsonValue.MinValue); // Match all, will filter later
+                    // Ends with - LiteDB doesn't have EndsWith in Query API, so the pattern goes
+                    // to LiteDB's LIKE operator, which also keeps it right inside an OR group.
+                    return BsonExpression.Create($"{likeExpression.ColumnName} LIKE {new BsonValue(pattern)}");
                 }
                 else if (pattern.Contains("%") || pattern.Contains("_"))
                 {
-                    // Complex pattern - use basic match and post-filter
-                    // Store pattern for post-filtering
-                    _pendingLikeFilters.Add((likeExpression.ColumnName, pattern));
-                    return Query.GTE("_id", BsonValue.MinValue); // Match all, will filter later
+                    // Complex pattern - LiteDB's LIKE operator matches % and _ anywhere
+                    return BsonExpression.Create($"{likeExpression.ColumnName} LIKE {new BsonValue(pattern)}");
                 }
                 else
                 {
@@ -347,7 +352,8 @@ namespace TELTATRO.Data.LiteDB
         /// <summary>
         /// Converts a right-hand literal to a typed BsonValue. The first parse that succeeds
         /// decides the type, so "1" becomes Int32, "true" becomes Boolean, and a quoted '42' is
-        /// also numeric once its quotes are removed.
+        /// also numeric once its quotes are removed. A quoted number with a leading zero, such
+        /// as '007', stays text.
         /// </summary>
         private BsonValue ParseValue(string value)
         {
@@ -362,6 +368,8 @@ namespace TELTATRO.Data.LiteDB
                 // Only one matching pair of outer quotes is stripped, and escaped quotes inside
                 // are left as they are.
                 value = value.Substring(1, value.Length - 2);
+                if (value.Length > 1 && value[0] == '0' && value.All(char.IsDigit))
+                    return new BsonValue(value);
             }
 
             // Try to parse as different types

@@ -172,6 +172,8 @@ namespace TELTATRO.Data.LiteDB
         /// </summary>
         private ILiteDatabase GetDatabase()
         {
+            // Another instance on the same file may have reset it and shared a new Lazy.
+            if (_sharedDatabases.TryGetValue(_databaseFilePath, out var current)) _lazyDatabase = current;
             return _lazyDatabase.Value;
         }
 
@@ -470,7 +472,7 @@ namespace TELTATRO.Data.LiteDB
                     {
                         return operation();
                     }
-                    catch (Exception retryEx)
+                    catch (Exception retryEx) when (IsCorruptionError(retryEx))
                     {
                         _errorLogger.AddToErrorLog(retryEx, $"Operation failed after collection recovery for {collectionName}");
                     }
@@ -512,16 +514,17 @@ namespace TELTATRO.Data.LiteDB
         private bool IsCorruptionError(Exception ex)
         {
             // Matching is by lowercase substring, so any exception whose message contains
-            // "invalid" or "page type" is treated as corruption and can lead to dropping the
-            // collection or deleting the whole file. The first check is covered by the second and
-            // adds nothing to the result.
+            // "page type" is treated as corruption and can lead to dropping the collection or
+            // deleting the whole file. The first check is covered by the second and adds nothing
+            // to the result.
             string message = ex.Message.ToLowerInvariant();
 
             // Common LiteDB corruption indicators
             return message.Contains("page type must be") ||
                    message.Contains("page type") ||
                    message.Contains("corrupt") ||
-                   message.Contains("invalid") ||
+                   message.Contains("invalid data block") ||
+                   message.Contains("not a valid litedb database") ||
                    message.Contains("unexpected file size") ||
                    message.Contains("database disk image is malformed");
         }

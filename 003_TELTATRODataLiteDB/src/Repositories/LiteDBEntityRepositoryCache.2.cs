@@ -83,9 +83,8 @@ namespace TELTATRO.Data.LiteDB.Repositories
             // Try to add repository to cache
             try
             {
-                // TryAdd returns false when another thread has already cached this key; the new
-                // instance is still returned, so callers may hold different instances for one
-                // file.
+                // TryAdd returns false when another thread has already cached this key; the cached
+                // instance is returned, so callers hold one instance for one file.
                 if (!_entityRepositories.TryAdd(mergedTenantCode, newRepository))
                 {
                     Debug.WriteLine($"Repository was not added to EntityRepositoryCache for '{typeof(TEntity).Name}' with key '{mergedTenantCode}'");
@@ -96,9 +95,7 @@ namespace TELTATRO.Data.LiteDB.Repositories
                 Debug.WriteLine($"Error adding repository to cache: {ex}");
             }
 
-            // Returning a new instance costs little, since it opens the database file only inside
-            // each operation.
-            return Task.FromResult<IEntityRepository<TEntity, TEntityIdentifier>>(newRepository);
+            return Task.FromResult(_entityRepositories[mergedTenantCode]);
         }
 
         public Task<IDictionary<string, object>> GetDataStoreConfigurationAsDictionary(string tenantCode, string tag = null)

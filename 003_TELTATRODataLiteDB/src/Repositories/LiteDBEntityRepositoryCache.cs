@@ -33,7 +33,7 @@ namespace TELTATRO.Data.LiteDB.Repositories
             var key = string.IsNullOrEmpty(tag) ? tenantCode : $"{tenantCode}_{tag}";
 
             // Checking and then adding is not atomic. Two callers can each build a repository for
-            // the same key; only one is cached and the other is still returned to its caller.
+            // the same key; only one is cached, and both callers get that one.
             if (_entityRepositories.ContainsKey(key))
             {
                 return _entityRepositories[key];
@@ -57,8 +57,8 @@ namespace TELTATRO.Data.LiteDB.Repositories
 
             try
             {
-                // A failed add means another caller cached this key first. The new instance is
-                // returned anyway and is not cached.
+                // A failed add means another caller cached this key first; its instance is
+                // returned.
                 if (!_entityRepositories.TryAdd(key, repository))
                 {
                     System.Diagnostics.Debug.WriteLine($"Repository was not added to EntityRepositoryCache for '{typeof(TEntity).Name}' with key '{key}'");
@@ -69,7 +69,7 @@ namespace TELTATRO.Data.LiteDB.Repositories
                 System.Diagnostics.Debug.WriteLine($"Error adding repository to cache: {ex}");
             }
 
-            return repository;
+            return _entityRepositories[key];
         }
 
         /// <summary>

@@ -333,8 +333,10 @@ namespace TELTATRO.Data.LiteDB.Repositories
                     // Combine with AND or OR
                     BsonExpression combinedQuery;
                     // Any operator other than "AND", compared without regard to case, is treated
-                    // as OR.
-                    if (comparisonOperator.ToUpper() == "AND")
+                    // as OR. A single condition is used as it is, since And and Or need at least two.
+                    if (expressions.Length == 1)
+                        combinedQuery = expressions[0];
+                    else if (comparisonOperator.ToUpper() == "AND")
                         combinedQuery = Query.And(expressions);
                     else
                         combinedQuery = Query.Or(expressions);
@@ -401,7 +403,7 @@ namespace TELTATRO.Data.LiteDB.Repositories
 
                     // Combine with AND or OR
                     BsonExpression combinedQuery = 
-                        (comparisonOperator.ToUpper() == "AND" || expressions.Count == 1)
+                        expressions.Count == 1 ? expressions[0] : comparisonOperator.ToUpper() == "AND"
                         ? Query.And(expressions.ToArray())
                         : Query.Or(expressions.ToArray());
 

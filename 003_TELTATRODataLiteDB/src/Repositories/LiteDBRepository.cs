@@ -252,8 +252,9 @@ namespace TELTATRO.Data.LiteDB.Repositories
 				 .Select(f => BsonValueConverter.CreateEqualityQuery(f.Item1, f.Item2))
 				 .ToArray();
 
-			// Any operator other than "AND" in any letter case is treated as OR.
-			var combinedQuery = comparisonOperator.ToUpper() == "AND"
+			// Any operator other than "AND" in any letter case is treated as OR. A single
+			// condition is used as it is, since And and Or need at least two.
+			var combinedQuery = queries.Length == 1 ? queries[0] : comparisonOperator.ToUpper() == "AND"
 				? Query.And(queries)
 				: Query.Or(queries);
 
@@ -300,7 +301,7 @@ namespace TELTATRO.Data.LiteDB.Repositories
 			}
 
 			// 组合查询条件
-			var combinedQuery = (comparisonOperator.ToUpper() == "AND" || queries.Count == 1)
+			var combinedQuery = queries.Count == 1 ? queries[0] : comparisonOperator.ToUpper() == "AND"
 					? Query.And(queries.ToArray())
 					: Query.Or(queries.ToArray());
 

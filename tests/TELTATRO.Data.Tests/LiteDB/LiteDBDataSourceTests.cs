@@ -1,4 +1,6 @@
 using TELTATRO.Data.Core;
+using TELTATRO.Data.Core.FromExpressions;
+using TELTATRO.Data.Core.WhereExpressions;
 using TELTATRO.Data.LiteDB;
 using TELTATRO.Data.LiteDB.Repositories;
 using TELTATRO.Data.Tests.Core;
@@ -15,7 +17,7 @@ public class LiteDBDataSourceTests
         await repository.Create(new Product { _id = Guid.NewGuid(), Name = "Widget", Price = 10, Qty = 5, Note = "blue" });
         await repository.Create(new Product { _id = Guid.NewGuid(), Name = "Gadget", Price = 20, Qty = 5 });
         await repository.Create(new Product { _id = Guid.NewGuid(), Name = "Gizmo", Price = 30, Qty = 1, Note = "red" });
-        await repository.Create(new Product { _id = Guid.NewGuid(), Name = "Widget", Price = 40, Qty = 2 });
+        await repository.Create(new Product { _id = Guid.NewGuid(), Name = "Widget", Price = 40, Qty = 2, Note = "007" });
         var source = new LiteDBDataSource(path);
         return (source, new QueryRunner(source));
     }
@@ -23,7 +25,7 @@ public class LiteDBDataSourceTests
     [Fact]
     public async Task GetRecords_FiltersWithEachComparisonGroupAndIn()
     {
-        var (_, runner) = await NewProducts();
+        var (source, runner) = await NewProducts();
         async Task<IEnumerable<object>> Prices(string where) =>
             (await runner.GetRecords("-select Price -from Product -where " + where + " -orderby Price", CancellationToken.None)).Select(r => r["Price"]);
 
@@ -37,6 +39,16 @@ public class LiteDBDataSourceTests
         Assert.Equal(new object[] { 10.0, 20.0 }, await Prices("Qty = 5 and Price < 30"));
         Assert.Equal(new object[] { 10.0, 30.0, 40.0 }, await Prices("Name = 'Widget' or (Qty = 1 and Price > 20)"));
         Assert.Equal(new object[] { 20.0, 30.0 }, await Prices("Name = ['Gadget', 'Gizmo']"));
+        Assert.Equal(new object[] { 40.0 }, await Prices("Note = '007'"));
+        Assert.Equal(new object[] { 20.0 }, await Prices("Note is null"));
+        Assert.Equal(new object[] { 30.0, 40.0 }, await Prices("Price > 20 and Note is not null"));
+
+        var unknownOperator = new QuerySpecification
+        {
+            SelectColumns = new[] { "Price" }, FromDataListExpression = new FromExpression { FromDataList = "Product" },
+            WhereExpression = new ComparisonExpression("Price", "~", "1")
+        };
+        await Assert.ThrowsAsync<ArgumentException>(() => source.GetData(unknownOperator, CancellationToken.None));
     }
 
     [Fact]
@@ -52,6 +64,8 @@ public class LiteDBDataSourceTests
         Assert.Equal(new object[] { "Gadget" }, await Names("G_dget"));
         Assert.Equal(new object[] { "Widget" }, await Names("W%t"));
         Assert.Equal(new object[] { "Gizmo" }, await Names("Gizmo"));
+        Assert.Equal(new object[] { "Gadget", "Gizmo", "Widget" },
+            (await runner.GetRecords("-select Name -from Product -where Name like '%get' or Qty = 1 -orderby Name", CancellationToken.None)).Select(r => r["Name"]).Distinct());
     }
 
     [Fact]

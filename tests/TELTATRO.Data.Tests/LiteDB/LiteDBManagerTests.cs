@@ -32,6 +32,8 @@ public class LiteDBManagerTests
         Assert.False(manager.DeleteByID<Note>(first._id));
         Assert.True(manager.DeleteByID<Note>(manager.GetMany<Note>().First()._id));
         Assert.Equal(1, manager.GetCount<Note>());
+        Assert.Throws<InvalidCastException>(() => manager.Query<Note>(n => Convert.ToDateTime(n.Priority) > DateTime.MinValue));
+        Assert.Equal(1, manager.GetCount<Note>());
         Assert.Empty(logger.Messages);
     }
 
@@ -81,11 +83,13 @@ public class LiteDBManagerTests
         }
         var logger = new RecordingErrorLogger();
         var manager = new LiteDBManager(logger, path);
+        var other = new LiteDBManager(new RecordingErrorLogger(), path);
 
         var note = new Note { FriendlyID = "after-recovery" };
         manager.Save(note);
 
         Assert.Equal("after-recovery", manager.GetOne<Note>(note._id).FriendlyID);
+        Assert.Equal("after-recovery", other.GetOne<Note>(note._id).FriendlyID);
         Assert.Contains(logger.Messages, m => m.StartsWith("system: Database corruption detected in collection Note"));
         Assert.Contains(logger.Messages, m => m.StartsWith("system: Deleted corrupted database file at " + path));
         Assert.Contains("system: Database recovered successfully. Retrying operation for Note...", logger.Messages);

@@ -99,11 +99,13 @@ public class LiteDBRepositoryTests
 
         var workOrPriorityTwo = new[] { Tuple.Create("Category", (object)"work"), Tuple.Create("Priority", (object)2) };
         Assert.Equal(new[] { "B" }, Ids(await repository.GetBy(workOrPriorityTwo)));
+        Assert.Equal(new[] { "A", "B" }, Ids(await repository.GetBy(workOrPriorityTwo.Take(1).ToArray())));
         Assert.Equal(new[] { "A", "B", "C" }, Ids(await repository.GetBy(workOrPriorityTwo, "OR")));
 
         var from = new DateTime(2024, 1, 20, 0, 0, 0, DateTimeKind.Utc);
         var to = new DateTime(2024, 3, 10, 0, 0, 0, DateTimeKind.Utc);
         Assert.Equal(new[] { "B", "C" }, Ids(await repository.GetBy(from, to, "CreatedUTC")));
+        Assert.Equal(new[] { "B", "C" }, Ids(await repository.GetBy(Array.Empty<Tuple<string, object>>(), from, to, "CreatedUTC")));
         Assert.Equal(new[] { "B" }, Ids(await repository.GetBy(new[] { Tuple.Create("Category", (object)"work") }, from, to, "CreatedUTC")));
         await Assert.ThrowsAsync<ArgumentException>(() => repository.GetBy(default, default, "CreatedUTC"));
         await Assert.ThrowsAsync<ArgumentNullException>(() => repository.GetBy(from, to, null));
