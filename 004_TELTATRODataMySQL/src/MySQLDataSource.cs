@@ -87,7 +87,9 @@ public class MySQLDataSource : IDataSource, IAsyncDisposable
             // INFORMATION_SCHEMA reports nullability as the text "YES" or "NO", and anything other
             // than "YES" counts as not nullable.
             bool dbIsNullable = reader.GetString(++i) == "YES";
-            int? dbCharMaxLength = reader.IsDBNull(++i) ? null : reader.GetInt32(i);
+            // CHARACTER_MAXIMUM_LENGTH is an unsigned bigint; longtext and longblob report more
+            // than int holds and are capped at int.MaxValue.
+            int? dbCharMaxLength = reader.IsDBNull(++i) ? null : (int)Math.Min(reader.GetInt64(i), int.MaxValue);
             byte? dbNumericPrecision = reader.IsDBNull(++i) ? null : Convert.ToByte(reader.GetByte(i));
             byte? dbNumericScale = reader.IsDBNull(++i) ? null : Convert.ToByte(reader.GetInt32(i));
             // The raw DATA_TYPE (for example "varchar" or "int") is matched case-sensitively in
@@ -136,8 +138,8 @@ public class MySQLDataSource : IDataSource, IAsyncDisposable
         var parts = storedProcedureName?.Split('.');
         string procedure;
 
-        // Schema-qualified names split the same way as in GetColumnDefinitions, and the parameter
-        // lookup and the call both use the unqualified procedure name.
+        // Schema-qualified names split the same way as in GetColumnDefinitions. The parameter
+        // lookup uses the split names, and the call uses the name as given.
         if (parts.Length > 1)
         {
             schemaName = parts[0];
@@ -167,7 +169,7 @@ public class MySQLDataSource : IDataSource, IAsyncDisposable
             command.Transaction = transaction;
 
             command.CommandType = CommandType.StoredProcedure;
-            command.CommandText = procedure;
+            command.CommandText = storedProcedureName;
 
             // Add dummy parameters with appropriate types based on procedure definition
             foreach (var param in spParameters)
@@ -544,7 +546,7 @@ public class MySQLDataSource : IDataSource, IAsyncDisposable
             "smallint" => isNullable ? typeof(short?) : typeof(short),
             "text" => typeof(string),
             "time" => isNullable ? typeof(TimeSpan?) : typeof(TimeSpan),
-            "timestamp" => typeof(byte[]),
+            "timestamp" => isNullable ? typeof(DateTime?) : typeof(DateTime),
             "tinyint" => isNullable ? typeof(bool?) : typeof(bool),
             "varbinary" => typeof(byte[]),
             "varchar" => typeof(string),

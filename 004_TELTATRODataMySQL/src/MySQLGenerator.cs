@@ -74,9 +74,9 @@ namespace TELTATRO.Data.MySQL
                 sqlBuilder.Append($" order by {this.ToString(orderByColumns)}");
             }
 
-            if (maxResultsCount is not null)
+            if (maxResultsCount is not null || offsetRowCount is not null)
             {
-                sqlBuilder.Append($" limit {maxResultsCount} offset {offsetRowCount ?? 0}");
+                sqlBuilder.Append($" limit {maxResultsCount ?? (object)ulong.MaxValue} offset {offsetRowCount ?? 0}");
             }
 
             var sql = sqlBuilder.ToString();
@@ -180,7 +180,7 @@ namespace TELTATRO.Data.MySQL
             if (!likeExpression.EscapeCharacter.HasValue)
                 clause = $"{EscapeColumnOrTableName(likeExpression.ColumnName)} {likeExpression.Operator} '{EscapeStringLiteralContent(likeExpression.Pattern)}'";
             else
-                clause = $"{EscapeColumnOrTableName(likeExpression.ColumnName)} {likeExpression.Operator} '{EscapeStringLiteralContent(likeExpression.Pattern.Replace("\\", "#"))}' escape '{EscapeStringLiteralContent(likeExpression.EscapeCharacter.ToString().Replace("\\", "#"))}'";
+                clause = $"{EscapeColumnOrTableName(likeExpression.ColumnName)} {likeExpression.Operator} '{EscapeStringLiteralContent(likeExpression.EscapeCharacter == '\\' ? likeExpression.Pattern.Replace("\\", "#") : likeExpression.Pattern)}' escape '{EscapeStringLiteralContent(likeExpression.EscapeCharacter.ToString().Replace("\\", "#"))}'";
             return clause;
         }
 
@@ -191,7 +191,7 @@ namespace TELTATRO.Data.MySQL
 
         private string ToString(InExpression inExpression)
         {
-            string inChoices = string.Join(",", inExpression.Choices.Select(choice => EscapeBackslashesInStringLiteral(choice?.ToString())));
+            string inChoices = string.Join(",", inExpression.Choices.Select(choice => EscapeBackslashesInStringLiteral(choice?.ToString() ?? "null")));
             return $"{EscapeColumnOrTableName(inExpression.ColumnName)} {inExpression.Operator} ({inChoices})";
         }
 
@@ -204,7 +204,7 @@ namespace TELTATRO.Data.MySQL
             }
             return unescapedColumnName == "*" || (unescapedColumnName.Contains('(') && unescapedColumnName.Contains(')') && !unescapedColumnName.Contains('[')) || unescapedColumnName.StartsWith("distinct", System.StringComparison.OrdinalIgnoreCase)
                 ? unescapedColumnName
-                : $"`{unescapedColumnName}`";
+                : string.Join(".", unescapedColumnName.Split('.').Select(part => $"`{part.Trim('`')}`"));
         }
         private bool IsString(string input)
         {

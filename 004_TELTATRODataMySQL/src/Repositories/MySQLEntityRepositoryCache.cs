@@ -65,6 +65,7 @@ namespace TELTATRO.Data.MySQL.Repositories
         public async Task<IDictionary<string, object>> GetDataStoreConfigurationAsDictionary(string tenantCode, string tag = null)
         {
             var dataStoreConfiguration = await _tenantCatalog.GetDataStoreConfiguration(tenantCode, tag);
+            if (dataStoreConfiguration == null) throw new MalformedTenantConfigurationException($"Tenant '{tenantCode}' does not have a data store for tag '{tag}'");
             var dataStoreConfigurationDictionary = new Dictionary<string, object>()
             {
                 { nameof(DataStoreConfiguration.Name), dataStoreConfiguration.Name },

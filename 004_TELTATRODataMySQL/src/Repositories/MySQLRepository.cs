@@ -345,9 +345,9 @@ namespace TELTATRO.Data.MySQL.Repositories
             {
                 var tableName = SqlMapperExtensions.GetTableName(typeof(TEntity), connection);
                 var hardDeleteQuery = $"DELETE FROM {tableName} where {QuoteColumnName("_id")}=@id";
-                // The id is sent as its string form, and a null id becomes a null parameter.
-                // QueryAsync runs the DELETE, and the empty result is discarded.
-                await connection.QueryAsync<TEntity>(hardDeleteQuery, new { id = id?.ToString() });
+                // The id is sent as it is, as GetByID sends it, and a null id becomes a null
+                // parameter. QueryAsync runs the DELETE, and the empty result is discarded.
+                await connection.QueryAsync<TEntity>(hardDeleteQuery, new { id });
             }
         }
 
@@ -704,7 +704,7 @@ namespace TELTATRO.Data.MySQL.Repositories
                     {
                         // The placeholder is named after the field, just as in the SQL text above,
                         // so the two names must stay identical.
-                        cmd.Parameters.AddWithValue($"@{fieldName}", fieldValue);
+                        cmd.Parameters.AddWithValue($"@{fieldName}", shouldTrimBeforeComparing && fieldValue is string text ? text.Trim() : fieldValue);
                     }
 
                     await using MySqlDataReader reader = await cmd.ExecuteReaderAsync(CommandBehavior.SequentialAccess);

@@ -69,6 +69,11 @@ public class MySQLDataSourceTests
         Assert.Equal(("varchar(10)", false, typeof(string)), (columns["Region"].DataTypeDeclaration, columns["Region"].IsNullable, columns["Region"].DotNetType));
         Assert.Equal(("decimal(10,2)", typeof(decimal?)), (columns["Amount"].DataTypeDeclaration, columns["Amount"].DotNetType));
         Assert.Equal(typeof(int), columns["Id"].DotNetType);
+
+        await MariaDb.Run("DROP TABLE IF EXISTS Stamp", "CREATE TABLE Stamp (At TIMESTAMP NULL, Body LONGTEXT)");
+        var stamp = (await source.GetColumnDefinitions("Stamp")).ToDictionary(c => c.Name);
+        Assert.Equal(typeof(DateTime?), stamp["At"].DotNetType);
+        Assert.Equal(int.MaxValue, stamp["Body"].CharMaxLength);
         await Assert.ThrowsAsync<ArgumentNullException>(() => source.GetColumnDefinitions(" "));
     }
 
@@ -83,6 +88,9 @@ public class MySQLDataSourceTests
 
         var described = await source.GetStoredProcedureColumnDefinitions("sales_for_region");
         Assert.Equal(new[] { ("Product", typeof(string)), ("Amount", typeof(decimal?)) }, described.Select(c => (c.Name, c.DotNetType)));
+        await MariaDb.Run("DROP PROCEDURE IF EXISTS teltatro_other.sales_for_region",
+            "CREATE PROCEDURE teltatro_other.sales_for_region(IN p_region VARCHAR(10)) SELECT p_region AS Region");
+        Assert.Equal("Region", Assert.Single(await source.GetStoredProcedureColumnDefinitions("teltatro_other.sales_for_region")).Name);
         var withDefaults = await source.GetStoredProcedureColumnDefinitionsWithParameterDefaults("sales_for_region", new Dictionary<string, object> { { "p_region", "EU" } });
         Assert.Equal(new[] { "Product", "Amount" }, withDefaults.Select(c => c.Name));
 
@@ -121,5 +129,6 @@ public class MySQLDataSourceTests
         spec.FromDataListExpression.ShouldLockDataSource = true;
         Assert.StartsWith("select ", new MySQLGenerator().GetSQL(spec));
         Assert.Throws<ArgumentException>(() => new MySQLGenerator().GetSQL(new QuerySpecification()));
+        Assert.Equal("select `Orders`.`Name` from `shop`.`Orders`", new MySQLGenerator().GetSQL(new QuerySpecificationParser().Parse("-select Orders.Name -from shop.Orders")).Split("; ")[1]);
     }
 }

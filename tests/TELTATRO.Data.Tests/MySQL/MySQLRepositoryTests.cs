@@ -129,6 +129,7 @@ public class MySQLRepositoryTests
         var row = Assert.Single(await repository.GetByAsDictionary("Category", "ops"));
         Assert.Equal(("B", 2), (row["FriendlyID"], row["Priority"]));
         Assert.Equal(a._id.ToString(), (await repository.GetByFriendlyIDAsDictionary("A"))["_id"]);
+        Assert.Equal(a._id.ToString(), (await repository.GetByFriendlyIDAsDictionary("A\r\n"))["_id"]);
         Assert.Null(await repository.GetByFriendlyIDAsDictionary("A", shouldTrimBeforeComparing: false));
     }
 
