@@ -14,8 +14,8 @@ namespace TELTATRO.Data.LiteDB
     {
         private readonly string _databasePath;
         /// <summary>
-        /// LIKE patterns to apply after load. The query builder now hands every pattern to LiteDB
-        /// as a LIKE expression, so nothing is recorded here.
+        /// LIKE patterns to apply after load. The query builder hands every pattern to LiteDB as a
+        /// LIKE expression, so it records none here.
         /// </summary>
         private readonly List<(string ColumnName, string Pattern)> _pendingLikeFilters = new();
 
