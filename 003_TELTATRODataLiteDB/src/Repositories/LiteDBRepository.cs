@@ -280,7 +280,7 @@ namespace TELTATRO.Data.LiteDB.Repositories
 
 			if (!string.IsNullOrEmpty(dateFilterFieldName))
 			{
-				// 确保UTC时间转换
+				// Ensure both bounds are in UTC
 				var filterFromUTC = filterFromDateUTC.Kind == DateTimeKind.Unspecified
 						? DateTime.SpecifyKind(filterFromDateUTC, DateTimeKind.Utc)
 						: filterFromDateUTC.ToUniversalTime();
@@ -294,13 +294,13 @@ namespace TELTATRO.Data.LiteDB.Repositories
 				queries.Add(Query.Between(dateFilterFieldName, filterFromUTC, filterToUTC));
 			}
 
-			// 如果没有查询条件，获取所有数据
+			// With no conditions, return every document
 			if (queries.Count == 0)
 			{
 				return Task.FromResult<IEnumerable<TEntity>>(collection.FindAll().ToList());
 			}
 
-			// 组合查询条件
+			// Combine the conditions
 			var combinedQuery = queries.Count == 1 ? queries[0] : comparisonOperator.ToUpper() == "AND"
 					? Query.And(queries.ToArray())
 					: Query.Or(queries.ToArray());
@@ -322,7 +322,7 @@ namespace TELTATRO.Data.LiteDB.Repositories
 			var db = GetDatabase();
 			var collection = db.GetCollection<TEntity>(_collectionName);
 
-			// 确保时间是UTC格式
+			// Ensure both dates are in UTC
 			var filterFromUTC = filterFromDateUTC.Kind == DateTimeKind.Unspecified
 					? DateTime.SpecifyKind(filterFromDateUTC, DateTimeKind.Utc)
 					: filterFromDateUTC.ToUniversalTime();
@@ -331,7 +331,7 @@ namespace TELTATRO.Data.LiteDB.Repositories
 					? DateTime.SpecifyKind(filterToDateUTC, DateTimeKind.Utc)
 					: filterToDateUTC.ToUniversalTime();
 
-			// 使用BETWEEN进行时间过滤
+			// Filter the dates with Between
 			var query = Query.Between(dateFilterFieldName, filterFromUTC, filterToUTC);
 			var results = collection.Find(query).ToList();
 
