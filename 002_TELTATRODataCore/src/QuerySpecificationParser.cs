@@ -49,11 +49,11 @@ namespace TELTATRO.Data.Core
                 if (!querySpec.MaxResultsCount.HasValue)
                     throw new Exception("-offset cannot be used without -fetch");               
 
-                var fetchParts = Regex.Split(query, "-offset ", RegexOptions.IgnoreCase);
+                var offsetParts = Regex.Split(query, "-offset ", RegexOptions.IgnoreCase);
 
-                query = fetchParts[0];
+                query = offsetParts[0];
 
-                if (!int.TryParse(fetchParts[1], out var offsetNumber))
+                if (!int.TryParse(offsetParts[1], out var offsetNumber))
                     throw new Exception("Could not parse query.  Offset argument must be a number.  Query: " + query);
 
                 querySpec.OffsetRowCount = offsetNumber;
@@ -145,7 +145,7 @@ namespace TELTATRO.Data.Core
                     columnArg = argumentValue == null ? argumentName : $"{argumentValue} {argumentName}";
                     var outputTitle = new CultureInfo("en-US", false).TextInfo.ToTitleCase(aggregationFunctionName);
 
-                    // if the column clause has an alias associated with it, const the alias take preference over the generated column name
+                    // if the column clause has an alias associated with it, let the alias take preference over the generated column name
                     if (column.Contains(" as ", StringComparison.OrdinalIgnoreCase))
                     {
                         var titleParts = System.Text.RegularExpressions.Regex.Split(column, " as ", System.Text.RegularExpressions.RegexOptions.IgnoreCase);

@@ -10,7 +10,6 @@ using NodaTime;
 using System.Collections;
 using System.Data;
 using System.Reflection;
-using AnyOf = System.Tuple<string, object>[];
 
 namespace TELTATRO.Data.SQLServer.Repositories;
 
@@ -350,7 +349,7 @@ public class SQLRepository<TEntity, TIdentifier> : IEntityRepository<TEntity, TI
         return result;
     }
 
-    private void AddSqlBuilderWhereClauseByFieldNamesAndValues(SqlBuilder builder, AnyOf fieldNamesAndValues, string comparisonOperator)
+    private void AddSqlBuilderWhereClauseByFieldNamesAndValues(SqlBuilder builder, Tuple<string, object>[] fieldNamesAndValues, string comparisonOperator)
     {
         for (int idx = 0; idx < fieldNamesAndValues.Length; ++idx)
         {
@@ -372,7 +371,7 @@ public class SQLRepository<TEntity, TIdentifier> : IEntityRepository<TEntity, TI
         }
     }
 
-    public async Task<IEnumerable<TEntity>> GetBy(AnyOf fieldNamesAndValues, string comparisonOperator = "AND")
+    public async Task<IEnumerable<TEntity>> GetBy(Tuple<string, object>[] fieldNamesAndValues, string comparisonOperator = "AND")
     {
         await using SqlConnection? connection = GetSqlConnection();
 
@@ -391,7 +390,7 @@ public class SQLRepository<TEntity, TIdentifier> : IEntityRepository<TEntity, TI
         return result;
     }
 
-    public async Task<IEnumerable<TEntity>> GetBy(AnyOf fieldNamesAndValues, DateTime filterFromDateUTC, DateTime filterToDateUTC, string dateFilterFieldName,
+    public async Task<IEnumerable<TEntity>> GetBy(Tuple<string, object>[] fieldNamesAndValues, DateTime filterFromDateUTC, DateTime filterToDateUTC, string dateFilterFieldName,
                                                   string comparisonOperator = "AND")
     {
         await using SqlConnection? connection = GetSqlConnection();

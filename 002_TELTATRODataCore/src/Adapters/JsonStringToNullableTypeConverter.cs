@@ -43,12 +43,12 @@ namespace TELTATRO.Data.Core.Adapters
             }
             else
             {
-                var jObject = JToken.Load(reader);
+                var token = JToken.Load(reader);
 
                 // Arrays, numbers, booleans and dates convert directly; strings are read as JSON text.
-                if (jObject.Type != JTokenType.String)
+                if (token.Type != JTokenType.String)
                 {
-                    var x = jObject.ToObject<T>();
+                    var x = token.ToObject<T>();
                     return x;
                 }
                 else

@@ -47,7 +47,7 @@ public static class ObjectToDictionaryConverters
             {
                 // When skipNestedChildObjects is set, non-builtin values are kept as keys with the
                 // default value, so the key set stays the same.
-                if (skipNestedChildObjects && !IsBulitin(obj!))
+                if (skipNestedChildObjects && !IsBuiltin(obj!))
                 {
                     dictionary.Add(property.Name, default);
                 }
@@ -61,7 +61,7 @@ public static class ObjectToDictionaryConverters
                 try
                 {
                     // A null obj is converted like any other value, so its key is kept.
-                    if (skipNestedChildObjects && obj != null && !IsBulitin(obj))
+                    if (skipNestedChildObjects && obj != null && !IsBuiltin(obj))
                     {
                         dictionary.Add(property.Name, default);
                     }
@@ -195,7 +195,7 @@ public static class ObjectToDictionaryConverters
         return value is T;
     }
 
-    private static bool IsBulitin(object o)
+    private static bool IsBuiltin(object o)
     {
         var t = o.GetType();
 

@@ -522,10 +522,10 @@ namespace TELTATRO.Data.Core.Dictionaries
             }
         }
 
-        public static TIdentifier GetSafeValue<TIdentifier>(this IDictionary<string, TIdentifier> dic, string keyName,
+        public static TValue GetSafeValue<TValue>(this IDictionary<string, TValue> dic, string keyName,
             bool useCaseInsensitiveKeySearch = false)
         {
-            if (dic == null) return default(TIdentifier);
+            if (dic == null) return default(TValue);
 
             var key = useCaseInsensitiveKeySearch
                 ? dic.Keys.FirstOrDefault(k => string.Equals(k, keyName, StringComparison.OrdinalIgnoreCase)) ?? keyName
@@ -536,7 +536,7 @@ namespace TELTATRO.Data.Core.Dictionaries
                 return value;
             }
 
-            return default(TIdentifier);
+            return default(TValue);
         }
 
         public static TValue GetSafeValue<TValue>(this IDictionary<string, object> dic, string keyName,

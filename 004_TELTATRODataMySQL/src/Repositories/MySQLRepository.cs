@@ -470,18 +470,18 @@ namespace TELTATRO.Data.MySQL.Repositories
                         var(fieldName, fieldValue) = fieldNamesAndValues[i];
                         // Each clause gets its own parameter bag and a unique name (val0, val1,
                         // …), so SqlBuilder can merge them without clashes.
-                        var DynamicParams = new DynamicParameters();
+                        var dynamicParameters = new DynamicParameters();
                         var valueName = "val" + i;
 
-                        DynamicParams.Add(valueName, fieldValue);
+                        dynamicParameters.Add(valueName, fieldValue);
                         var quotedFieldName = QuoteColumnName(fieldName);
                         // Only the exact string "AND" gives AND. Any other value, including "and",
                         // gives OR. A null or empty array adds no WHERE, and every row is
                         // returned.
                         if (comparisonOperator == "AND")
-                            builder.Where(fieldValue != null ? $"{quotedFieldName} = @{valueName}" : $"{quotedFieldName} IS NULL", DynamicParams);
+                            builder.Where(fieldValue != null ? $"{quotedFieldName} = @{valueName}" : $"{quotedFieldName} IS NULL", dynamicParameters);
                         else
-                            builder.OrWhere(fieldValue != null ? $"{quotedFieldName} = @{valueName}" : $"{quotedFieldName} IS NULL", DynamicParams);
+                            builder.OrWhere(fieldValue != null ? $"{quotedFieldName} = @{valueName}" : $"{quotedFieldName} IS NULL", dynamicParameters);
                     }
                 }
 
@@ -514,15 +514,15 @@ namespace TELTATRO.Data.MySQL.Repositories
                     for (int i = 0; i < fieldNamesAndValues.Length; i++)
                     {
                         var(fieldName, fieldValue) = fieldNamesAndValues[i];
-                        var DynamicParams = new DynamicParameters();
+                        var dynamicParameters = new DynamicParameters();
                         var valueName = "val" + i;
 
-                        DynamicParams.Add(valueName, fieldValue);
+                        dynamicParameters.Add(valueName, fieldValue);
                         var quotedFieldName = QuoteColumnName(fieldName);
                         if (comparisonOperator == "AND")
-                            builder.Where(fieldValue != null ? $"{quotedFieldName} = @{valueName}" : $"{quotedFieldName} IS NULL", DynamicParams);
+                            builder.Where(fieldValue != null ? $"{quotedFieldName} = @{valueName}" : $"{quotedFieldName} IS NULL", dynamicParameters);
                         else
-                            builder.OrWhere(fieldValue != null ? $"{quotedFieldName} = @{valueName}" : $"{quotedFieldName} IS NULL", DynamicParams);
+                            builder.OrWhere(fieldValue != null ? $"{quotedFieldName} = @{valueName}" : $"{quotedFieldName} IS NULL", dynamicParameters);
                     }
                 }
 

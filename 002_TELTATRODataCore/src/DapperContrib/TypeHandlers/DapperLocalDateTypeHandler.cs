@@ -15,8 +15,8 @@ namespace TELTATRO.Data.Core.DapperContrib.TypeHandlers
 
         public override LocalDate Parse(object value)
         {
-            var str = (DateTime)value;
-            return new LocalDate(str.Year, str.Month, str.Day);
+            var dateTime = (DateTime)value;
+            return new LocalDate(dateTime.Year, dateTime.Month, dateTime.Day);
         }
     }
 }
