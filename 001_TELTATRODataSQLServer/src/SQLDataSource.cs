@@ -76,7 +76,7 @@ namespace TELTATRO.Data.SQLServer
                         // CHARACTER_MAXIMUM_LENGTH is -1 for (max) types and NULL for
                         // non-character types.
                         var dbCharMaxLength = reader.IsDBNull(++i) ? null : (int?)reader.GetInt32(i);
-                        var dbNumericPrecision = reader.IsDBNull(++i) ? (byte?)null : Convert.ToByte(reader.GetByte(i));
+                        var dbNumericPrecision = reader.IsDBNull(++i) ? (byte?)null : reader.GetByte(i);
                         // In INFORMATION_SCHEMA, NUMERIC_SCALE is an int column while
                         // NUMERIC_PRECISION is tinyint. That is why the scale is read as int and
                         // then narrowed.
@@ -144,7 +144,7 @@ namespace TELTATRO.Data.SQLServer
                         var dbIsNullable = reader.GetBoolean(++i);
                         // Here max_length is a smallint count of bytes.
                         var dbCharMaxLength = reader.IsDBNull(++i) ? null : (int?)reader.GetInt16(i);
-                        var dbNumericPrecision = reader.IsDBNull(++i) ? (byte?)null : Convert.ToByte(reader.GetByte(i));
+                        var dbNumericPrecision = reader.IsDBNull(++i) ? (byte?)null : reader.GetByte(i);
                         var dbNumericScale = reader.IsDBNull(++i) ? (byte?)null : reader.GetByte(i);
 
                         // Strips the suffix the DMV puts into system_type_name, because

@@ -35,7 +35,7 @@ public class QueryRunner : IQueryRunner
     public virtual async Task<T> GetScalar<T>( ScalarQuerySpecification querySpecification, CancellationToken cancellationToken )
     {
         // Database NULL is turned into null so that one null check covers both.
-        var result = (object) await _dataSource.GetData( querySpecification, cancellationToken );
+        var result = await _dataSource.GetData( querySpecification, cancellationToken );
 
 	    if (Convert.IsDBNull(result))
 	    {

@@ -724,7 +724,7 @@ namespace TELTATRO.Data.LiteDB.Repositories
                 long longVal => new BsonValue(longVal),
                 double doubleVal => new BsonValue(doubleVal),
                 decimal decimalVal => new BsonValue(decimalVal),
-                float floatVal => new BsonValue((double)floatVal),
+                float floatVal => new BsonValue(floatVal),
                 bool boolVal => new BsonValue(boolVal),
                 DateTime dateTimeVal => new BsonValue(dateTimeVal),
                 Guid guidVal => new BsonValue(guidVal),

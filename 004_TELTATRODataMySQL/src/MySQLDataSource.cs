@@ -90,7 +90,7 @@ public class MySQLDataSource : IDataSource, IAsyncDisposable
             // CHARACTER_MAXIMUM_LENGTH is an unsigned bigint; longtext and longblob report more
             // than int holds and are capped at int.MaxValue.
             int? dbCharMaxLength = reader.IsDBNull(++i) ? null : (int)Math.Min(reader.GetInt64(i), int.MaxValue);
-            byte? dbNumericPrecision = reader.IsDBNull(++i) ? null : Convert.ToByte(reader.GetByte(i));
+            byte? dbNumericPrecision = reader.IsDBNull(++i) ? null : reader.GetByte(i);
             byte? dbNumericScale = reader.IsDBNull(++i) ? null : Convert.ToByte(reader.GetInt32(i));
             // The raw DATA_TYPE (for example "varchar" or "int") is matched case-sensitively in
             // GetColumnType. An unlisted type becomes object.

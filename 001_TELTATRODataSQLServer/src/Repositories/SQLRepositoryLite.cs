@@ -67,7 +67,7 @@ public class SQLRepositoryLite<TEntity, TIdentifier> : IEntityRepositoryLite<TEn
     {
         await using var connection = new SqlConnection(_connectionString);
 
-        return (TEntity) await connection.GetAsync<TEntity>(id); 
+        return await connection.GetAsync<TEntity>(id); 
     }
     
     public virtual async Task<IEnumerable<TEntity>> GetBy(string fieldName, object fieldValue, bool shouldTrimBeforeComparing = false)

@@ -34,8 +34,7 @@ namespace TELTATRO.Data.Core.Adapters
             // Object tokens go through the serializer; JSON null yields default(T).
             if (reader.TokenType == JsonToken.StartObject)
             {
-                var jObject = (T)(object)serializer.Deserialize(reader, objectType);
-                return jObject;
+                return (T)serializer.Deserialize(reader, objectType);
             }
             else if (reader.TokenType == JsonToken.Null)
             {
@@ -48,8 +47,7 @@ namespace TELTATRO.Data.Core.Adapters
                 // Arrays, numbers, booleans and dates convert directly; strings are read as JSON text.
                 if (token.Type != JTokenType.String)
                 {
-                    var x = token.ToObject<T>();
-                    return x;
+                    return token.ToObject<T>();
                 }
                 else
                 {

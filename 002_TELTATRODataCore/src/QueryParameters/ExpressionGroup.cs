@@ -14,7 +14,7 @@ public class ExpressionGroup : Expression
 
     public override void Validate()
     {
-        if (!SupportedOperators.LogicalOperators.Contains((Operator)))
+        if (!SupportedOperators.LogicalOperators.Contains(Operator))
             throw new ArgumentException($"Operator '{Operator}' is not supported");
     }
 }

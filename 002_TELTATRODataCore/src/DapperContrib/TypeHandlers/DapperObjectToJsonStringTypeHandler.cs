@@ -13,7 +13,7 @@ namespace TELTATRO.Data.Core.DapperContrib.TypeHandlers
     {
         public override void SetValue(IDbDataParameter parameter, T value)
         {
-            parameter.Value = ObjectToJson(value);;
+            parameter.Value = ObjectToJson(value);
         }
 
         public override T Parse(object value)
