@@ -333,8 +333,7 @@ namespace TELTATRO.Data.SQLServer
             {
                 // The result is null when the query yields no rows, and DBNull.Value when the
                 // first column of the first row is NULL.
-                var result = await command.ExecuteScalarAsync(cancellationToken);
-                return result;
+                return await command.ExecuteScalarAsync(cancellationToken);
 
             }
 
@@ -597,8 +596,7 @@ namespace TELTATRO.Data.SQLServer
                  
                     if (!(connection.State == ConnectionState.Open)) await connection.OpenAsync(cancellationToken);
 
-                    int numRecordsAffectedResult = await command.ExecuteNonQueryAsync(cancellationToken);
-                    numRecordsAffected[i] = numRecordsAffectedResult;
+                    numRecordsAffected[i] = await command.ExecuteNonQueryAsync(cancellationToken);
 
 
                 }

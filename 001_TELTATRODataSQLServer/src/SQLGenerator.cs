@@ -48,14 +48,12 @@ public class SQLGenerator
         var selectColumns = string.Join(", ", GetSelectColumnsWrappedByZeroHandler(querySpecification.SelectColumns, null));
         sqlBuilder.Append(selectColumns);
 
-        var sql = BuildSql(sqlBuilder, querySpecification.FromDataListExpression,
+        return BuildSql(sqlBuilder, querySpecification.FromDataListExpression,
             querySpecification.WhereExpression,
             querySpecification.GroupByColumns,
             querySpecification.OrderByColumns,
             querySpecification.OffsetRowCount,
             querySpecification.MaxResultsCount);
-
-        return sql;
     }
 
     private string BuildSql(StringBuilder sqlBuilder,
@@ -99,8 +97,7 @@ public class SQLGenerator
         }
 
 
-        var sql = sqlBuilder.ToString();
-        return sql;
+        return sqlBuilder.ToString();
     }
 
 
@@ -210,7 +207,7 @@ public class SQLGenerator
         var alternateSelectColumns =
             "select " + string.Join(",", new[] { whenDividingWithZeroYieldValue + (selectColumnParts.Length > 1 ? " as " + selectColumnParts.Last() : "") });
 
-        var sql = $@"
+        return $@"
 begin try
     {input}
 end try
@@ -218,8 +215,6 @@ begin catch
 	if ERROR_NUMBER() = {errorCode} {alternateSelectColumns}
 	else throw
 end catch".Trim();
-
-        return sql;
     }
 
 

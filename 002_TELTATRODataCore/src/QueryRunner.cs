@@ -78,20 +78,14 @@ public class QueryRunner : IQueryRunner
             throw new Exception( $"[CAUSE UNKNOWN] The formatted return type '{formattedResult.GetType().Name}' was not compatible with the requested return type '{typeof(T).Name}'.  Formatted Result: '{Convert.ToString(formattedResult)}'.  Raw result: '{Convert.ToString(result)}'" );
         }
 
-        T convertedResult;
-
         // IConvertible values are converted directly, to the underlying type when T is nullable;
         // any other value already fits T and is cast.
         if( formattedResult is IConvertible)
         {
-            convertedResult = (T) Convert.ChangeType( formattedResult, Nullable.GetUnderlyingType( typeof( T ) ) ?? typeof( T ) );
-        }
-        else
-        {
-            convertedResult = (T)formattedResult;
+            return (T) Convert.ChangeType( formattedResult, Nullable.GetUnderlyingType( typeof( T ) ) ?? typeof( T ) );
         }
 
-        return convertedResult;
+        return (T)formattedResult;
     }
 
     /// <summary>

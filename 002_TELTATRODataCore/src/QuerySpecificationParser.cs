@@ -313,8 +313,7 @@ namespace TELTATRO.Data.Core
 
             if (match.Success)
             {
-                var inExpression = new InExpression(match.Groups[1].Value.Trim(), match.Groups[2].Value.Split(',').Select(q => q.Trim()).ToArray());
-                return inExpression;
+                return new InExpression(match.Groups[1].Value.Trim(), match.Groups[2].Value.Split(',').Select(q => q.Trim()).ToArray());
             }
 
             return null;
@@ -372,29 +371,21 @@ namespace TELTATRO.Data.Core
         {
             var quotedString = new Regex(@"'([^']*(?:''[^']*)*)'", RegexOptions.IgnoreCase);
 
-            var processedQuery = quotedString.Replace(
+            return quotedString.Replace(
                 whereQueryPart,
                 match =>
                 {
                     var innerText = match.Groups[1].Value;
 
-                    var updatedInnerText = innerText;
-
-                    updatedInnerText = Regex.Replace(updatedInnerText, " (and|or) ", "༄$1༄", RegexOptions.IgnoreCase);
+                    var updatedInnerText = Regex.Replace(innerText, " (and|or) ", "༄$1༄", RegexOptions.IgnoreCase);
 
                     return $"'{updatedInnerText}'";
                 });
-
-            return processedQuery;
         }
 
         private string ReplacePlaceholdersWithOriginalOperators(string processedQuery)
         {
-            var originalQuery = processedQuery;
-
-            originalQuery = Regex.Replace(originalQuery, "༄(and|or)༄", " $1 ", RegexOptions.IgnoreCase);
-
-            return originalQuery;
+            return Regex.Replace(processedQuery, "༄(and|or)༄", " $1 ", RegexOptions.IgnoreCase);
         }
 
         private WhereExpressionGroup GetLogicalExpressionsGroup(string whereQueryPart, string pattern)

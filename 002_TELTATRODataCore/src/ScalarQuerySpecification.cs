@@ -43,10 +43,8 @@ namespace TELTATRO.Data.Core
 
         public virtual bool IsValid()
         {
-            var retVal = !string.IsNullOrWhiteSpace(FromDataListExpression?.FromDataList) &&
-                         !string.IsNullOrWhiteSpace(SelectColumn);
- 
-            return retVal;
+            return !string.IsNullOrWhiteSpace(FromDataListExpression?.FromDataList) &&
+                   !string.IsNullOrWhiteSpace(SelectColumn);
         }
 
         public override string ToString()

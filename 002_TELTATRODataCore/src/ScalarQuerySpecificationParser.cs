@@ -26,7 +26,7 @@ namespace TELTATRO.Data.Core
             if(parsed.SelectColumns.Length > 1)
                 throw new ArgumentException("Cannot select multiple columns in a scalar query.  Please select one column.");
 
-            var oq = new ScalarQuerySpecification
+            return new ScalarQuerySpecification
             {
                 SelectColumn = parsed.SelectColumns.FirstOrDefault(),
                 FromDataListExpression = parsed.FromDataListExpression,
@@ -36,8 +36,6 @@ namespace TELTATRO.Data.Core
                 MaxResultsCount = parsed.MaxResultsCount,
                 OffsetRowCount = parsed.OffsetRowCount,
             };
-
-            return oq;
         }
         
     }   

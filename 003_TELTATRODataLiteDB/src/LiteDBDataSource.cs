@@ -445,9 +445,8 @@ namespace TELTATRO.Data.LiteDB
                 // The key joins the string forms of the values with "|". Values whose text
                 // contains "|" can therefore collide, and a missing column and a null value
                 // produce the same key.
-                var key = string.Join("|", querySpecification.GroupByColumns.Select(col =>
+                return string.Join("|", querySpecification.GroupByColumns.Select(col =>
                     row.ContainsKey(col) ? (row[col]?.ToString() ?? "null") : "null"));
-                return key;
             });
 
             return grouped.Select(g => g.First());

@@ -646,7 +646,7 @@ namespace TELTATRO.Data.LiteDB
                     // Forces the Lazy to create the new database now, so a creation failure is
                     // caught below and reported as a failed recovery instead of surfacing on the
                     // retried operation.
-                    var newDb = GetDatabase();
+                    GetDatabase();
                     _errorLogger.AddToSystemLog("Successfully created new database");
 
                     // Reset collection recovery attempts for this database file

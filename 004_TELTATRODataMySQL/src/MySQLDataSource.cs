@@ -465,8 +465,7 @@ public class MySQLDataSource : IDataSource, IAsyncDisposable
             {
                 // Statements run strictly in order, and the result array keeps the same indexes as
                 // the input. The value stored is what the server reports as affected rows.
-                var affectedRow = await ExecuteSingleNonQuery(connection, sqlStatements[i], transaction, commandTimeoutSeconds, cancellationToken).ConfigureAwait(false);
-                affectedRows[i] = affectedRow; // Store the number of affected rows
+                affectedRows[i] = await ExecuteSingleNonQuery(connection, sqlStatements[i], transaction, commandTimeoutSeconds, cancellationToken).ConfigureAwait(false);
             }
 
             if (transaction != null)
@@ -622,9 +621,7 @@ public class MySQLDataSource : IDataSource, IAsyncDisposable
         await connection.OpenAsync(cancellationToken).ConfigureAwait(false);
         // The first column of the first row is returned. With no rows the result is null, and a
         // database NULL comes back as DBNull.Value.
-        var scalarResult = await command.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false);
-
-        return scalarResult;
+        return await command.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>

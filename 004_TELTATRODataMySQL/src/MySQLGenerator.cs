@@ -21,7 +21,7 @@ namespace TELTATRO.Data.MySQL
             string selectClause = IsString(scalarQuerySpecification.SelectColumn) ? EscapeColumnOrTableName(scalarQuerySpecification.SelectColumn) : scalarQuerySpecification.SelectColumn;
             var sqlBuilder = new StringBuilder($"select {selectClause}");
 
-            var sql = BuildSql(
+            return BuildSql(
                 sqlBuilder: sqlBuilder,
                 fromDataListExpression: scalarQuerySpecification.FromDataListExpression,
                 whereExpression: scalarQuerySpecification.WhereExpression,
@@ -29,8 +29,6 @@ namespace TELTATRO.Data.MySQL
                 orderByColumns: scalarQuerySpecification.OrderByColumns,
                 maxResultsCount: scalarQuerySpecification.MaxResultsCount,
                 offsetRowCount: scalarQuerySpecification.OffsetRowCount);
-
-            return sql;
         }
         public string GetSQL(QuerySpecification querySpecification)
         {
@@ -43,7 +41,7 @@ namespace TELTATRO.Data.MySQL
             var selectClause = querySpecification.SelectColumns.Select(q => EscapeColumnOrTableName(q)).ToCsv();
             sqlBuilder.Append(selectClause);
 
-            var sql = BuildSql(
+            return BuildSql(
                 sqlBuilder: sqlBuilder,
                 fromDataListExpression: querySpecification.FromDataListExpression,
                 whereExpression: querySpecification.WhereExpression,
@@ -51,8 +49,6 @@ namespace TELTATRO.Data.MySQL
                 orderByColumns: querySpecification.OrderByColumns,
                 maxResultsCount: querySpecification.MaxResultsCount,
                 offsetRowCount: querySpecification.OffsetRowCount);
-
-            return sql;
         }
 
         private string BuildSql(StringBuilder sqlBuilder, FromExpression fromDataListExpression, WhereExpression whereExpression, string[] groupByColumns, OrderByClauseColumn[] orderByColumns, int? maxResultsCount, int? offsetRowCount)

@@ -48,12 +48,11 @@ public class SQLEntityRepositoryCache<TEntity, TEntityIdentifier>(ITenantCatalog
     {
         var dataStoreConfiguration = await tenantCatalog.GetDataStoreConfiguration(tenantCode, tag);
         if (dataStoreConfiguration == null) throw new MalformedTenantConfigurationException($"Tenant '{tenantCode}' does not have a data store for tag '{tag}'");
-        var result = new Dictionary<string, object>()
+        return new Dictionary<string, object>()
         {
             { "Name", dataStoreConfiguration.Name },
             { "Tags", dataStoreConfiguration.Tags },
             { "Type", dataStoreConfiguration.Type }
         };
-        return result;
     }
 }

@@ -66,9 +66,7 @@ public class SQLRepository<TEntity, TIdentifier> : IEntityRepository<TEntity, TI
 
     public SqlConnection GetSqlConnection()
     {
-        SqlConnection? sqlConn = new SqlConnection(_connectionString);
-
-        return sqlConn;
+        return new SqlConnection(_connectionString);
     }
 
     // ---- CRUD Methods -------------------------------------------------------------
@@ -296,9 +294,7 @@ public class SQLRepository<TEntity, TIdentifier> : IEntityRepository<TEntity, TI
     {
         await using SqlConnection? connection = GetSqlConnection();
 
-        IEnumerable<TEntity>? result = await connection.GetAllAsync<TEntity>();
-
-        return result;
+        return await connection.GetAllAsync<TEntity>();
     }
 
     public virtual async Task<TEntity> GetByID(TIdentifier id)
@@ -306,9 +302,7 @@ public class SQLRepository<TEntity, TIdentifier> : IEntityRepository<TEntity, TI
         await using SqlConnection? connection = GetSqlConnection();
 
         // Returns null when no row has this key.
-        TEntity? result = await connection.GetAsync<TEntity>(id);
-
-        return result;
+        return await connection.GetAsync<TEntity>(id);
     }
 
     public virtual async Task<IEnumerable<TEntity>> GetBy(string fieldName, object fieldValue, bool shouldTrimBeforeComparing = false)
@@ -344,9 +338,7 @@ public class SQLRepository<TEntity, TIdentifier> : IEntityRepository<TEntity, TI
         // parameter is still added but unused in that case.
         builder.Where(fieldValue != null ? compareEqualityExpression : $"{fieldName} IS NULL");
 
-        IEnumerable<TEntity>? result = await connection.QueryAsync<TEntity>(selectTemplate.RawSql, parameters);
-
-        return result;
+        return await connection.QueryAsync<TEntity>(selectTemplate.RawSql, parameters);
     }
 
     private void AddSqlBuilderWhereClauseByFieldNamesAndValues(SqlBuilder builder, Tuple<string, object>[] fieldNamesAndValues, string comparisonOperator)
@@ -385,9 +377,7 @@ public class SQLRepository<TEntity, TIdentifier> : IEntityRepository<TEntity, TI
         // The template is added after the WHERE clauses so its parameters include every condition
         // already registered on the builder.
         SqlBuilder.Template builderTemplate = builder.AddTemplate(("select *" + $" from [{tableName}] " + "/**where**/"));
-        IEnumerable<TEntity>? result = await connection.QueryAsync<TEntity>(builderTemplate.RawSql, builderTemplate.Parameters);
-
-        return result;
+        return await connection.QueryAsync<TEntity>(builderTemplate.RawSql, builderTemplate.Parameters);
     }
 
     public async Task<IEnumerable<TEntity>> GetBy(Tuple<string, object>[] fieldNamesAndValues, DateTime filterFromDateUTC, DateTime filterToDateUTC, string dateFilterFieldName,
@@ -412,9 +402,7 @@ public class SQLRepository<TEntity, TIdentifier> : IEntityRepository<TEntity, TI
         builder.Where(dateFilterFieldName + " <= @to", dp2);
 
         SqlBuilder.Template builderTemplate = builder.AddTemplate(("select *" + $" from [{tableName}] " + "/**where**/"));
-        IEnumerable<TEntity>? result = await connection.QueryAsync<TEntity>(builderTemplate.RawSql, builderTemplate.Parameters);
-
-        return result;
+        return await connection.QueryAsync<TEntity>(builderTemplate.RawSql, builderTemplate.Parameters);
     }
 
     public async Task<IEnumerable<TEntity>> GetBy(DateTime filterFromDateUTC, DateTime filterToDateUTC, string dateFilterFieldName)
@@ -438,9 +426,7 @@ public class SQLRepository<TEntity, TIdentifier> : IEntityRepository<TEntity, TI
         builder.Where(dateFilterFieldName + " <= @to", dp2);
 
         SqlBuilder.Template builderTemplate = builder.AddTemplate(("select *" + $" from [{tableName}] " + "/**where**/"));
-        IEnumerable<TEntity>? result = await connection.QueryAsync<TEntity>(builderTemplate.RawSql, builderTemplate.Parameters);
-
-        return result;
+        return await connection.QueryAsync<TEntity>(builderTemplate.RawSql, builderTemplate.Parameters);
     }
 
     /// <summary>

@@ -40,7 +40,7 @@ public class SQLRepositoryLite<TEntity, TIdentifier> : IEntityRepositoryLite<TEn
         bool updated = await connection.UpdateAsync(entity);
         if (!updated)
         {
-            var insertId = await connection.InsertAsync(entity); 
+            await connection.InsertAsync(entity); 
         } 
     }
 

@@ -31,8 +31,7 @@ namespace TELTATRO.Data.MySQL.Repositories
         {
             if (_entityRepositories.ContainsKey(tenantCode) && tag == null)
             {
-                var entityRepository = _entityRepositories[tenantCode];
-                return entityRepository;
+                return _entityRepositories[tenantCode];
             }
 
             var dataStoreConfiguration = await _tenantCatalog.GetDataStoreConfiguration(tenantCode, tag);
@@ -66,13 +65,12 @@ namespace TELTATRO.Data.MySQL.Repositories
         {
             var dataStoreConfiguration = await _tenantCatalog.GetDataStoreConfiguration(tenantCode, tag);
             if (dataStoreConfiguration == null) throw new MalformedTenantConfigurationException($"Tenant '{tenantCode}' does not have a data store for tag '{tag}'");
-            var dataStoreConfigurationDictionary = new Dictionary<string, object>()
+            return new Dictionary<string, object>()
             {
                 { nameof(DataStoreConfiguration.Name), dataStoreConfiguration.Name },
                 { nameof(DataStoreConfiguration.Tags), dataStoreConfiguration.Tags },
                 { nameof(DataStoreConfiguration.Type), dataStoreConfiguration.Type }
             };
-            return dataStoreConfigurationDictionary;
         }
     }
 }

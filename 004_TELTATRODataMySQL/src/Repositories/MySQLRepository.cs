@@ -121,8 +121,7 @@ namespace TELTATRO.Data.MySQL.Repositories
             // Read DateTimes come back with Kind Utc. The date filters below also treat their
             // inputs as UTC, so both sides agree.
             connectionStringBuilder.DateTimeKind = MySqlConnector.MySqlDateTimeKind.Utc;
-            MySqlConnection connection = new MySqlConnection(connectionStringBuilder.ToString());
-            return connection;
+            return new MySqlConnection(connectionStringBuilder.ToString());
         }
 
         /// <summary>
@@ -391,8 +390,7 @@ namespace TELTATRO.Data.MySQL.Repositories
         {
             await using (var connection = GetMySqlConnection())
             {
-                var ret = await SqlMapperExtensions.GetAllAsync<TEntity>(connection);
-                return ret;
+                return await SqlMapperExtensions.GetAllAsync<TEntity>(connection);
             }
         }
 
@@ -403,8 +401,7 @@ namespace TELTATRO.Data.MySQL.Repositories
         {
             await using (var connection = GetMySqlConnection())
             {
-                TEntity ret = await SqlMapperExtensions.GetAsync<TEntity>(connection, id);
-                return ret;
+                return await SqlMapperExtensions.GetAsync<TEntity>(connection, id);
             }
         }
 
@@ -448,9 +445,7 @@ namespace TELTATRO.Data.MySQL.Repositories
 
                 // A null value produces `IS NULL`. The parameter added above is then unused.
                 builder.Where(fieldValue != null ? compareEqualityExpression : quotedFieldName + " IS NULL");
-                var result = await connection.QueryAsync<TEntity>(selectTemplate.RawSql, parameters);
-
-                return result;
+                return await connection.QueryAsync<TEntity>(selectTemplate.RawSql, parameters);
             }
         }
 
@@ -486,9 +481,7 @@ namespace TELTATRO.Data.MySQL.Repositories
                 }
 
                 var selectTemplate = builder.AddTemplate("select * from " + tableName + " /**where**/");
-                var result = await connection.QueryAsync<TEntity>(selectTemplate.RawSql, selectTemplate.Parameters);
-
-                return result;
+                return await connection.QueryAsync<TEntity>(selectTemplate.RawSql, selectTemplate.Parameters);
             }
         }
 
@@ -597,9 +590,7 @@ namespace TELTATRO.Data.MySQL.Repositories
             // Trimming defaults to true here, unlike GetBy. The first of possibly several matches
             // is returned, or null when none match.
             var results = await GetBy("FriendlyID", friendlyID, shouldTrimBeforeComparing); // Allow secondary search by fieldName
-            var firstSingleResult = results.FirstOrDefault();
-
-            return firstSingleResult;
+            return results.FirstOrDefault();
         }
         
         public async Task<Dictionary<string, object>> GetByFriendlyIDAsDictionary(string friendlyID, bool shouldTrimBeforeComparing = true)
@@ -607,9 +598,7 @@ namespace TELTATRO.Data.MySQL.Repositories
             var results = await GetByAsDictionary("FriendlyID", friendlyID, shouldTrimBeforeComparing); // Allow secondary search by fieldName
             // The cast succeeds because GetByAsDictionary builds Dictionary instances. It yields
             // null when there are no rows.
-            var firstSingleResult = results.FirstOrDefault() as Dictionary<string, object>;
-
-            return firstSingleResult;
+            return results.FirstOrDefault() as Dictionary<string, object>;
         }
 
         /// <summary>
