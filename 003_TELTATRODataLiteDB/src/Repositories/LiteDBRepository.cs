@@ -56,7 +56,7 @@ namespace TELTATRO.Data.LiteDB.Repositories
 			string entityTypeName = typeof(TEntity).Name;
 			// Collection names are cut to the first 30 characters of the type name, so two types
 			// sharing those characters share a collection.
-			_collectionName = entityTypeName.Length > 30 ? entityTypeName.Substring(0, 30) : entityTypeName;
+			_collectionName = entityTypeName.Length > DefaultConfiguration.COLLECTION_NAME_MAX_LENGTH ? entityTypeName.Substring(0, DefaultConfiguration.COLLECTION_NAME_MAX_LENGTH) : entityTypeName;
 
 			// Ensure the same instance of ILiteDatabase is returned for a specific database
 			_lazyDatabase = _sharedDatabases.GetOrAdd(_databaseFilePath, key => new Lazy<ILiteDatabase>(() =>
