@@ -216,9 +216,7 @@ namespace TELTATRO.Data.LiteDB
         }
 
         /// <summary>
-        /// Translates a where-expression tree into a LiteDB query. Patterns that need
-        /// post-filtering are added to the pending list as a side effect, so this must run after
-        /// that list is cleared.
+        /// Translates a where-expression tree into a LiteDB query.
         /// </summary>
         private BsonExpression? BuildLiteDBQuery(WhereExpression whereExpression)
         {

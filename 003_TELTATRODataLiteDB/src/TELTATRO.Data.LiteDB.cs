@@ -515,13 +515,11 @@ namespace TELTATRO.Data.LiteDB
         {
             // Matching is by lowercase substring, so any exception whose message contains
             // "page type" is treated as corruption and can lead to dropping the collection or
-            // deleting the whole file. The first check is covered by the second and adds nothing
-            // to the result.
+            // deleting the whole file.
             string message = ex.Message.ToLowerInvariant();
 
             // Common LiteDB corruption indicators
-            return message.Contains("page type must be") ||
-                   message.Contains("page type") ||
+            return message.Contains("page type") ||
                    message.Contains("corrupt") ||
                    message.Contains("invalid data block") ||
                    message.Contains("not a valid litedb database") ||
