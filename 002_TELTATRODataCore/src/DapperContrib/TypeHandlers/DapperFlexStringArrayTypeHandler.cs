@@ -52,7 +52,7 @@ namespace TELTATRO.Data.Core.DapperContrib.TypeHandlers
                                 return [stringValue];
                             }
                         }
-                        catch (Exception e) //Not a valid JSON string...
+                        catch (Exception) //Not a valid JSON string...
                         {
                             return [stringValue];
                         }

@@ -50,7 +50,7 @@ namespace TELTATRO.Data.Core.DapperContrib.TypeHandlers
                                 return new List<string>{ stringValue };
                             }
                         }
-                        catch (Exception e) //Not a valid JSON string...
+                        catch (Exception) //Not a valid JSON string...
                         {
                             return new List<string>{ stringValue };
                         }
